@@ -237,4 +237,65 @@ namespace Syderio {
             }
             return true; }
     }
+    // 복사기 주소록에 이 PC(웹데브)를 넣고 빼는 일
+    public interface IDriver {
+        int AddWebdav(string pcIp, DavInfo dav, string name, ICollection<string> ourIps);
+        bool RemoveWebdav(ICollection<string> pcIps, DavInfo dav, string name);
+    }
+    public class DavInfo { public int Port; public bool WellUse; }
+    // 같은 이름이 다른 곳을 가리키는 주소록 항목이 있음 (Addr = 그 주소, 웹데브가 아니면 "")
+    public class DuplicateNameException : System.Data.DuplicateNameException {
+        public readonly string Addr;
+        public DuplicateNameException(string name, string addr) : base("주소록에 같은 이름이 있어요: " + name + (addr != "" ? " → " + addr : "")) { Addr = addr ?? ""; }
+    }
+    public static class Drivers {
+        public static readonly System.Web.Script.Serialization.JavaScriptSerializer Json = new System.Web.Script.Serialization.JavaScriptSerializer();
+        // 공장 비밀번호로 못 들어가면 물어봄 (설정 창이 채움). null이면 그만
+        public static Func<string, string> AskAdminPassword;
+        const string FactoryAdminPw = "1234567812345678";
+        const string FormType = "application/x-www-form-urlencoded; charset=UTF-8";
+        public static IDriver For(CopierInfo c) { return IsSpa(c.Ip) ? (IDriver)new SindohSpaDriver(c.Ip) : new KonicaClassicDriver(c.Ip); }
+        // 새 화면(SPA)인지 옛 화면인지 — 첫 화면이 SPA 앱을 싣는지로 봐요
+        public static bool IsSpa(string ip) { return new Web().Get("http://" + ip + "/wcd/index.html", 10000).Contains("spa_main"); }
+        public static Web SpaLogin(string ip) {
+            var w = Login(ip, "Public", "");
+            if (w == null) throw new Exception("신도리코 복사기 로그인 실패 (" + ip + ")");
+            return w;
+        }
+        // 관리자: 공장 비밀번호 먼저, 안 되면 물어봐서 될 때까지 (취소하면 null)
+        public static Web SpaAdminLogin(string ip, string what) {
+            var w = Login(ip, "Admin", FactoryAdminPw);
+            while (w == null) {
+                string pw = AskAdminPassword == null ? null : AskAdminPassword(what);
+                if (pw == null) { Log.W("관리자 로그인 그만둠: " + ip); return null; }
+                w = Login(ip, "Admin", pw);
+            }
+            return w;
+        }
+        static Web Login(string ip, string who, string pw) {
+            var w = new Web();
+            w.Get("http://" + ip + "/wcd/index.html", 20000);
+            var r = Json.DeserializeObject(w.Post("http://" + ip + "/wcd/ulogin.cgi", "func=PSL_LP1_LOG&R_ADM=" + who + "&password=" + Uri.EscapeDataString(pw), FormType, 20000));
+            return Str(r, "MFP", "Message", "Item", "@Code").StartsWith("Ok") ? w : null;
+        }
+        public static void SpaLogout(Web w, string ip) {
+            try { w.Post("http://" + ip + "/wcd/ulogin.cgi", "func=PSL_ACO_LGO&h_token=", FormType, 20000); } catch { }
+        }
+        // 겹친 사전을 열쇠 순서대로 따라감 (없으면 null)
+        public static object Get(object o, params string[] keys) {
+            foreach (string k in keys) { var d = o as IDictionary<string, object>; if (d == null || !d.TryGetValue(k, out o)) return null; }
+            return o;
+        }
+        public static string Str(object o, params string[] keys) {
+            object v = Get(o, keys);
+            return v == null || v is IDictionary<string, object> || v is object[] ? "" : Convert.ToString(v, System.Globalization.CultureInfo.InvariantCulture);
+        }
+        // 하나면 하나, 여럿이면 여럿
+        public static IEnumerable<object> List(object o) {
+            if (o == null) return new object[0];
+            if (o is object[] a) return a;
+            if (o is System.Collections.ArrayList l) return l.Cast<object>();
+            return new[] { o };
+        }
+    }
 }

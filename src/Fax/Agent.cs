@@ -197,7 +197,7 @@ namespace Syderio.Fax {
                                 warned.Remove(c.Ip); continue;
                             }
                             CanonFaxBox b = new CanonFaxBox(c.Ip, c.User, c.Pw); b.Log = m => FLog.W(c.Ip + " " + m);
-                            n += b.Fetch(FaxSafeFolder(), firstRun ? 300 : 100, keep: false, feats: s.Mode == 0 ? 7 : 0).Count;
+                            n += b.Fetch(FaxSafeFolder(), firstRun ? 300 : 100, false, s.Mode == 0 ? 7 : 0).Count;
                             warned.Remove(c.Ip); // 접근 성공 → 경고 기록 해제(다음 실패는 다시 알림)
                         } catch (Exception ex) {
                             FLog.W(c.Ip + " 가져오기 실패: " + ex.Message);
