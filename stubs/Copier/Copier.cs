@@ -144,20 +144,45 @@ namespace StandIn
             finally { File.Delete(t); File.Delete(p); }
         }
 
-        /// <summary>A fax page of its own: an A4-ish fax image with a line of text, as a TIFF.</summary>
+        /// <summary>A fax page of its own: an 864×1100 grey image at 102×98 dpi with a line of text, as a TIFF (Deflate).</summary>
         public static byte[] MakeFax(string text)
         {
-            using (var b = new Bitmap(864, 1100))
-            using (var g = Graphics.FromImage(b))
-            using (var f = new Font(FontFamily.GenericSansSerif, 36))
-            using (var m = new MemoryStream())
+            const int w = 864, h = 1100;
+            var px = new byte[w * h * 4];
+            using (var b = new Bitmap(w, h, PixelFormat.Format32bppArgb))
             {
-                g.Clear(Color.White);
-                g.DrawRectangle(Pens.Black, 40, 40, 784, 1020);
-                g.DrawString(text, f, Brushes.Black, 80, 120);
-                b.Save(m, ImageFormat.Tiff);
-                return m.ToArray();
+                using (var g = Graphics.FromImage(b))
+                using (var f = new Font(FontFamily.GenericSansSerif, 28))
+                {
+                    g.Clear(Color.White);
+                    g.DrawRectangle(new Pen(Color.Black, 3), 30, 30, w - 60, h - 60);
+                    g.DrawString(text, f, Brushes.Black, 60, 90);
+                }
+                var d = b.LockBits(new Rectangle(0, 0, w, h), ImageLockMode.ReadOnly, PixelFormat.Format32bppArgb);
+                System.Runtime.InteropServices.Marshal.Copy(d.Scan0, px, 0, px.Length);
+                b.UnlockBits(d);
             }
+            var grey = new byte[w * h];
+            for (int i = 0; i < grey.Length; i++) grey[i] = px[i * 4 + 1];
+            // zlib stream: header, raw deflate, Adler-32 of the data
+            var z = new MemoryStream();
+            z.WriteByte(0x78); z.WriteByte(0x9C);
+            using (var df = new System.IO.Compression.DeflateStream(z, System.IO.Compression.CompressionLevel.Optimal, true)) df.Write(grey, 0, grey.Length);
+            uint s1 = 1, s2 = 0;
+            foreach (byte v in grey) { s1 = (s1 + v) % 65521; s2 = (s2 + s1) % 65521; }
+            foreach (int sh in new[] { 24, 16, 8, 0 }) z.WriteByte((byte)(((s2 << 16) | s1) >> sh));
+            byte[] strip = z.ToArray();
+            // little-endian TIFF: header, the strip, two resolutions, then one IFD
+            var o = new MemoryStream(); var bw = new BinaryWriter(o);
+            int res = 8 + strip.Length, ifd = res + 16;
+            bw.Write(new byte[] { 0x49, 0x49, 42, 0 }); bw.Write(ifd); bw.Write(strip);
+            bw.Write(102); bw.Write(1); bw.Write(98); bw.Write(1);
+            var tags = new[] { new[] { 256, 4, w }, new[] { 257, 4, h }, new[] { 258, 3, 8 }, new[] { 259, 3, 8 }, new[] { 262, 3, 1 }, new[] { 273, 4, 8 },
+                new[] { 277, 3, 1 }, new[] { 278, 4, h }, new[] { 279, 4, strip.Length }, new[] { 282, 5, res }, new[] { 283, 5, res + 8 }, new[] { 296, 3, 2 } };
+            bw.Write((short)tags.Length);
+            foreach (var t in tags) { bw.Write((short)t[0]); bw.Write((short)t[1]); bw.Write(1); bw.Write(t[2]); }
+            bw.Write(0);
+            return o.ToArray();
         }
 
         // ---------------- SNMP / PJL ----------------
