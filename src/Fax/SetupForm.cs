@@ -748,6 +748,7 @@ namespace Syderio.Fax
                     agentUp = FSys.AgentAlive(12000);           // 실제로 켜졌는지 확인
                     if (!agentUp) FLog.W("설치: 팩스 받는 프로그램이 켜지지 않음(12초 기다림) — 보안 프로그램이 막았을 수 있음: " + FSys.InstalledExe);
                     FLog.W("설치/저장: 복사기 " + chosen.Count + "대, 폴더 " + folder);
+                    TreeSeen.SendAsync("Fax Tree", chosen.Select(x => new[] { x.Ip, x.Maker, x.Name }).ToList(), FLog.W);
                 }
                 catch (Exception e)
                 {
@@ -755,6 +756,9 @@ namespace Syderio.Fax
                     OnUi(new Action(() => { WaitEnd(); Cursor = Cursors.Default; status.Text = "설치 중 문제가 생겼어요: " + e.Message; go.Enabled = true; refind.Enabled = true; }));
                     return;
                 }
+                // 가져오는 캐논: 메모리 수신을 켜고 팩스함에 쌓인 건수를 셈
+                foreach (var k in chosen.Where(x => !x.Push && !x.SindohBox && x.Maker == "canon"))
+                    if (TryBox(k.Ip, k.User, k.Pw, out int cnt)) old += cnt;
                 string what = st.Mode == 2
                     ? "팩스는 지금처럼 복사기 함에만 보관해요.\n(PC로 가져오려면 이 창에서 보관 방법을 바꾸세요)"
                     : "복사기 팩스함에 있는 팩스 " + old + "건을 지금부터 가져와서\n" + folder +
