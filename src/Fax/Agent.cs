@@ -183,7 +183,7 @@ namespace Syderio.Fax {
         private void Run(bool manual) {
             if (Interlocked.Exchange(ref busy, 1) == 1) return; // 가져오기 중첩 거절
             new Thread(() => {
-                int n = 0;
+                int n = 0; bool failed = false;
                 try {
                     FaxSettings s = FaxSettings.Load();
                     if (s.Mode == 2) {
@@ -200,7 +200,7 @@ namespace Syderio.Fax {
                             n += b.Fetch(FaxSafeFolder(), firstRun ? 300 : 100, false, s.Mode == 0 ? 7 : 0).Count;
                             warned.Remove(c.Ip); // 접근 성공 → 경고 기록 해제(다음 실패는 다시 알림)
                         } catch (Exception ex) {
-                            FLog.W(c.Ip + " 가져오기 실패: " + ex.Message);
+                            FLog.W(c.Ip + " 가져오기 실패: " + ex.Message); failed = true;
                             // 수동은 매번, 자동은 한 번만 알림
                             if (manual || !warned.Contains(c.Ip)) {
                                 warned.Add(c.Ip);
@@ -213,7 +213,7 @@ namespace Syderio.Fax {
                 } catch (Exception ex) { FLog.W("오류: " + ex); } finally {
                     firstRun = false;
                     if (n > 0) ui.Post(_ => tray.ShowBalloonTip(6000, "Fax Tree", "팩스 " + n + "건이 도착했어요. 눌러서 폴더 열기", ToolTipIcon.Info), null);
-                    else if (manual) ui.Post(_ => tray.ShowBalloonTip(4000, "Fax Tree", "새 팩스가 없어요.", ToolTipIcon.Info), null);
+                    else if (manual && !failed) ui.Post(_ => tray.ShowBalloonTip(4000, "Fax Tree", "새 팩스가 없어요.", ToolTipIcon.Info), null);
                     Interlocked.Exchange(ref busy, 0);
                 }
             }) { IsBackground = true }.Start();
