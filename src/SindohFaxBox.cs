@@ -236,7 +236,9 @@ namespace Syderio
             var w = Drivers.SpaLogin(ip);
             try
             {
-                var docs = Drivers.List(Drivers.Get(Req(w, ip, "api/AppReqGetBoxDocList", new Dictionary<string, object> { { "Token", Token(w, ip, "_010_000_BOX000") }, { "BoxNo", boxNo } }), "DocList", "Doc"))
+                var list = Req(w, ip, "api/AppReqGetBoxDocList", new Dictionary<string, object> { { "Token", Token(w, ip, "_010_000_BOX000") }, { "BoxNo", boxNo } });
+                if (Drivers.Get(list, "Message") != null) Ok(list, "신도리코 팩스함 " + boxNo + " 열기");
+                var docs = Drivers.List(Drivers.Get(list, "DocList", "Doc"))
                     .Select(d => new FaxDoc { Id = Drivers.Str(d, "JobId"), From = Drivers.Str(d, "Sender"), RawWhen = Drivers.Str(d, "Date") }).ToList();
                 foreach (var d in docs) { DateTime t; d.When = DateTime.TryParse(d.RawWhen, out t) ? t : DateTime.Now; }
                 Log("팩스함 " + boxNo + ": " + docs.Count + "건");

@@ -226,13 +226,14 @@ namespace Syderio.Fax {
                 FaxSettings s = FaxSettings.Load();
                 List<FaxCopier> pushers = s.Copiers.Where(x => x.Push).ToList();
                 if (pushers.Count == 0) return;
+                string oldIp = s.PcIp;   // 첫 복사기를 고치며 s.PcIp가 바뀌어도 나머지 복사기도 옛 주소로 견줌
                 foreach (FaxCopier c in pushers) {
                     try {
                         string cur = Net.PcIpFor(c.Ip);
                         if (cur == "") continue; // 경로를 모르면 판단 안 함(거짓 양성 방지)
-                        bool changed = cur != s.PcIp;
+                        bool changed = cur != oldIp;
                         HashSet<string> part = new HashSet<string>();
-                        if (s.PcIp != "") part.Add(s.PcIp);
+                        if (oldIp != "") part.Add(oldIp);
                         string entry = c.EntryName != "" ? c.EntryName : SetupForm.PcBookName(s.BookName, cur);
                         if (c.Maker == "canon") {
                             if (!changed) continue;
@@ -255,7 +256,7 @@ namespace Syderio.Fax {
                         int abbr = drv.AddWebdav(cur, di, entry, part);
                         if (!Drivers.IsSpa(c.Ip)) SindohFaxBox.ClassicEnsureGroup(c.Ip, s.BookName, abbr.ToString());
                         else SindohFaxBox.EnsureGroupMember(c.Ip, s.BookName, abbr.ToString());
-                        if (changed) { s.PcIp = cur; s.Save(); FLog.W("Fax Tree 자가복구: PC IP " + cur + "로 주소록·그룹 다시 맞춤 (" + c.Ip + ")"); }
+                        if (changed) { c.AbbrNo = abbr.ToString(); s.PcIp = cur; s.Save(); FLog.W("Fax Tree 자가복구: PC IP " + cur + "로 주소록·그룹 다시 맞춤 (" + c.Ip + ")"); }
                     } catch (DuplicateNameException) { continue; }
                     catch (Exception ex) { FLog.W("Fax Tree 자가복구 실패 " + c.Ip + ": " + ex.Message); }
                 }
