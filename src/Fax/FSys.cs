@@ -134,7 +134,11 @@ namespace Syderio.Fax
         public static void OpenFolder(string folder)
         {
             try { Directory.CreateDirectory(folder); Process.Start(folder); }
-            catch (Exception e) { FLog.W("폴더 못 엶: " + e.Message); }
+            catch (Exception e)
+            {
+                try { Process.Start("xdg-open", "\"" + folder + "\""); }   // Windows 밖(Mono)에서는 폴더를 이렇게 엶
+                catch { FLog.W("폴더 못 엶: " + e.Message); }
+            }
         }
     }
 
