@@ -13,6 +13,7 @@ public class SindohTests
     {
         string dir = Lab.Folder(), got = null;
         var done = new ManualResetEventSlim();
+        DavServer.Kind = "Fax";                                  // as the agent starts it
         new DavServer(port, () => dir, () => new List<string> { copier }, p => { got = p; done.Set(); }).Start();
         send();
         Assert.True(done.Wait(5000));
