@@ -120,22 +120,24 @@ namespace Syderio
 
         // ---------- 옛 화면 ----------
 
+        // 그룹 book의 번호와 멤버 번호들 (없으면 null)
+        static Tuple<string, List<string>> ClassicGroup(Web w, string ip, string book)
+        {
+            foreach (Match g in Regex.Matches(ClassicGet(w, ip, "group.xml"), "<Group>(.*?)</Group>", RegexOptions.Singleline))
+                if (Tag(g.Value, "Name") == book) return Tuple.Create(Tag(g.Value, "GroupNo"), Tag(g.Value, "Member").Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).ToList());
+            return null;
+        }
+
         /// <summary>옛 화면: 그룹 book에 주소록 abbrNo를 넣고 그룹 번호를 돌려줌.</summary>
         public static string ClassicEnsureGroup(string ip, string book, string abbrNo)
         {
             var w = ClassicSession(ip);
-            Func<Tuple<string, List<string>>> find = () =>
-            {
-                foreach (Match g in Regex.Matches(ClassicGet(w, ip, "group.xml"), "<Group>(.*?)</Group>", RegexOptions.Singleline))
-                    if (Tag(g.Value, "Name") == book) return Tuple.Create(Tag(g.Value, "GroupNo"), Tag(g.Value, "Member").Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).ToList());
-                return null;
-            };
-            var have = find();
+            var have = ClassicGroup(w, ip, book);
             if (have != null && have.Item2.Contains(abbrNo)) return have.Item1;
             var mem = have == null ? new List<string>() : have.Item2;
             mem.Add(abbrNo);
             ClassicPost(w, ip, new Dictionary<string, string> { { "func", "PSL_C_GRP_SET" }, { "H_NUM", have == null ? "new" : have.Item1 }, { "T_NAM", book }, { "T_MEM", string.Join(",", mem) } });
-            have = find();
+            have = ClassicGroup(w, ip, book);
             if (have == null || !have.Item2.Contains(abbrNo)) throw new Exception("예전방식 그룹 '" + book + "'에 " + abbrNo + "번을 넣지 못했어요");
             Syderio.Log.W("예전방식 그룹 '" + book + "' " + have.Item1 + "번에 주소록 " + abbrNo + "번 넣음");
             return have.Item1;
@@ -196,11 +198,11 @@ namespace Syderio
             else
             {
                 var w = ClassicSession(ip);
-                foreach (Match g in Regex.Matches(ClassicGet(w, ip, "group.xml"), "<Group>(.*?)</Group>", RegexOptions.Singleline))
+                var g = ClassicGroup(w, ip, book);
+                if (g != null)
                 {
-                    if (Tag(g.Value, "Name") != book) continue;
-                    groupNo = Tag(g.Value, "GroupNo");
-                    var mem = Tag(g.Value, "Member").Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).ToList();
+                    groupNo = g.Item1;
+                    var mem = g.Item2;
                     if (mem.Remove(abbrNo))
                     {
                         ClassicPost(w, ip, new Dictionary<string, string> { { "func", "PSL_C_GRP_SET" }, { "H_NUM", groupNo }, { "T_NAM", book }, { "T_MEM", string.Join(",", mem) } });
