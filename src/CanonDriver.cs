@@ -60,7 +60,7 @@ namespace Syderio
             }
             Post("aregist.cgi", new Dictionary<string, string> {
                 { "AdrsID", same == null ? "0" : same.Id.ToString() }, { "Kind", "webdav" }, { "Name", name }, { "HostName", pcIp },
-                { "Port", dav.Port.ToString() }, { "Path", "/" }, { "User", "sydnc" }, { "Password", "12345678" } }, tok, "웹데브 주소록 등록");
+                { "Port", dav.Port.ToString() }, { "Path", "/" }, { "User", "sydnc" }, { "Password", dav.Pw } }, tok, "웹데브 주소록 등록");
             var got = List(out tok).FirstOrDefault(a => a.Name == name && a.Kind == "webdav" && a.Host == pcIp);
             if (got == null) throw new Exception("캐논 웹데브 주소록 등록 확인 실패 ('" + name + "')");
             Log.W("캐논 웹데브 주소록: " + got.Id + " '" + name + "' → " + pcIp + ":" + dav.Port);

@@ -21,6 +21,9 @@ namespace Syderio
         private readonly Func<ICollection<string>> allowed;
         public static Func<string, string> MakerOf;
         public static string Kind = "Scan";
+        // 등록된 주소가 아닌 곳이 아이디 sydnc와 함께 보낼 비밀번호 — 설치마다 새로 만든 설정 값(FaxSettings.DavPw)을 에이전트가 넣음
+        public static string Password = Guid.NewGuid().ToString("N");
+        internal static readonly object NameLk = new object();   // 받은 파일 이름 고르기·옮기기 (FTP도 같이)
         readonly Action<string> onNew;
         TcpListener l;
         public DavServer(int port, Func<string> folder, Func<ICollection<string>> allowed, Action<string> onNew)
@@ -138,8 +141,9 @@ namespace Syderio
                 bool chunked = head.ContainsKey("Transfer-Encoding") && head["Transfer-Encoding"].ToLowerInvariant().Contains("chunked");
                 string authHdr; head.TryGetValue("Authorization", out authHdr);
                 // Loopback and registered addresses pass without credentials. Anyone else must
-                // send exactly this Basic Authorization header.
-                bool known = allowed().Contains(ip), authorized = known || ip == "127.0.0.1" || authHdr == "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes("scanuser:PASSWORD_PLACEHOLDER"));
+                // send exactly this Basic Authorization header: the user and password the
+                // drivers write into the copier's entry.
+                bool known = allowed().Contains(ip), authorized = known || ip == "127.0.0.1" || authHdr == "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes("sydnc:" + Password));
                 if (authorized && !known && ip != "127.0.0.1" && method == "PUT") { var ok = OnOtherSource; if (ok != null) { try { ok(ip); } catch { } } } // 목록에 없는 곳에서 아이디·비밀번호로 보내 왔음
                 if (authorized && known && method == "PUT") { var ok = OnKnownSource; if (ok != null) { try { ok(ip); } catch { } } } // 목록에 있는 곳에서 보내 왔음
                 if (authorized && method == "PUT") { Put(s, path, len, chunked, ip); }
@@ -230,8 +234,8 @@ namespace Syderio
             // Fewer bytes than Content-Length discards the file and answers 400. Chunked uploads
             // have no length to check.
             if (!chunked && got != len) { File.Delete(tmp); Log.W("웹데브 받기 끊김: " + name + " (" + got + "/" + len + ")"); Send(s, 400, "Bad Request"); return; }
-            var dst = Unique(dir, name);
-            File.Move(tmp, dst);
+            string dst;
+            lock (NameLk) { dst = Unique(dir, name); File.Move(tmp, dst); } // 같은 분에 두 장이 같이 끝나도 같은 이름을 고르지 않게
             Log.W("웹데브 받음: " + dst + " (" + got + "바이트)");
             // The 201 goes out before onNew runs, but the next request on this connection waits
             // for onNew.

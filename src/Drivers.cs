@@ -82,7 +82,7 @@ namespace Syderio {
                 { "func", "PSL_C_A_DAV_PTR" }, { "H_AKI", "Public" }, { "H_FAV", "" },
                 { "H_Kind", "WebDav" }, { "B_Name", "" }, { "B_Dest", "" }, { "ABR_S_TYPE", "WebDavSend" },
                 { "T_NAM", name }, { "H_Result", "SendOk" }, { "T_FURI", "" }, { "S_SER", "Abc" },
-                { "T_HOS", pcIp }, { "T_DIR", "/" }, { "T_LOG", "sydnc" }, { "P_PAS", "12345678" },
+                { "T_HOS", pcIp }, { "T_DIR", "/" }, { "T_LOG", "sydnc" }, { "P_PAS", dav.Pw },
                 { "H_PEX", "true" }, { "S_SSL", "Off" }, { "S_PRX", "Off" },
                 { "T_POR", dav.Port.ToString() }, { "R_REF", "Level" }, { "S_LEV", "0" },
             };
@@ -99,7 +99,7 @@ namespace Syderio {
             if (Code(rsp) == "Err_2") {
                 // The response is cut to 400 characters and the password field is masked before
                 // logging.
-                Log.W("신도리코 Err_2 → D730 방식으로 다시 시도: " + Drivers.Json.Serialize(rsp).Substring(0, Math.Min(400, Drivers.Json.Serialize(rsp).Length)) + " | 보낸 것: " + Drivers.Json.Serialize(set).Replace("12345678", "***"));
+                Log.W("신도리코 Err_2 → D730 방식으로 다시 시도: " + Drivers.Json.Serialize(rsp).Substring(0, Math.Min(400, Drivers.Json.Serialize(rsp).Length)) + " | 보낸 것: " + Drivers.Json.Serialize(set).Replace("\"P_PAS\":" + Drivers.Json.Serialize(dav.Pw), "\"P_PAS\":\"***\""));
                 // The retry drops ABR_S_TYPE and sends C_WEL explicitly, as "off" when WellUse is
                 // false. A new token comes from the same screen as the first attempt.
                 set.Remove("ABR_S_TYPE");
@@ -119,10 +119,11 @@ namespace Syderio {
                 // below throws.
                 if (wa != null) {
                     w = wa;
-                    set["h_token"] = Drivers.Str(Req("api/AppReqGetCustomData/" + (exist > 0 ? "_007_000_ABR003" : "_007_000_ABR002"), null), "Token");
-                    set["H_AKI"] = "Public";
-                    rsp = Wait(Req("api/AppReqSetCustomMessage/_007_000_ABR003", set), x => Drivers.Get(x, "Message") is IDictionary<string, object>);
-                    Drivers.SpaLogout(wa, ip);
+                    try {
+                        set["h_token"] = Drivers.Str(Req("api/AppReqGetCustomData/" + (exist > 0 ? "_007_000_ABR003" : "_007_000_ABR002"), null), "Token");
+                        set["H_AKI"] = "Public";
+                        rsp = Wait(Req("api/AppReqSetCustomMessage/_007_000_ABR003", set), x => Drivers.Get(x, "Message") is IDictionary<string, object>);
+                    } finally { Drivers.SpaLogout(wa, ip); }   // 오류가 나도 관리자 접속은 닫음
                 }
             }
             if (!Code(rsp).StartsWith("Ok")) throw new Exception("신도리코 웹데브 주소록 등록 실패: " + Code(rsp));
@@ -213,7 +214,7 @@ namespace Syderio {
             if (!get.Contains("PSL_C_A_DAV_PTR") && !get.Contains("WebDav")) throw new Exception("예전방식 복사기 새 등록 화면을 못 열었어요");
             Match tk = Regex.Match(get, "<Token>([^<]*)");
             var f = D("func", "PSL_C_A_DAV_PTR", "H_NUM", "new", "H_AKI", "Public", "H_FAV", "", "R_NUM_", "Space", "T_NUM", "",
-                "T_NAM", name, "C_LANG", "", "T_FURI", "", "S_SER", "Abc", "T_HOS", pcIp, "T_DIR", "/", "T_LOG", "sydnc", "P_PAS", "12345678",
+                "T_NAM", name, "C_LANG", "", "T_FURI", "", "S_SER", "Abc", "T_HOS", pcIp, "T_DIR", "/", "T_LOG", "sydnc", "P_PAS", dav.Pw,
                 "S_SSL", "Off", "S_PRX", "Off", "T_POR", dav.Port.ToString(), "R_REF", "Level", "S_LEV", "0");
             if (dav.WellUse) f["C_WEL"] = "on";
             // H_Kind, B_Name and B_Dest are sent only when the form carried a token.
@@ -242,7 +243,8 @@ namespace Syderio {
         int AddWebdav(string pcIp, DavInfo dav, string name, ICollection<string> ourIps);
         bool RemoveWebdav(ICollection<string> pcIps, DavInfo dav, string name);
     }
-    public class DavInfo { public int Port; public bool WellUse; }
+    // Pw: 복사기 항목에 넣는 받기 비밀번호(설정의 DavPw, 받는 쪽은 DavServer.Password)
+    public class DavInfo { public int Port; public bool WellUse; public string Pw = ""; }
     // 같은 이름이 다른 곳을 가리키는 주소록 항목이 있음 (Addr = 그 주소, 웹데브가 아니면 "")
     public class DuplicateNameException : System.Data.DuplicateNameException {
         public readonly string Addr;

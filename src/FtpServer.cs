@@ -49,6 +49,21 @@ namespace Syderio
             lock (pasvLk) { int p = pasvNext++; if (pasvNext > PasvHi) pasvNext = PasvLo; return p; }
         }
 
+        /// <summary>
+        /// Opens the next passive port in turn. A port still held by another session is skipped,
+        /// so each port of the range is tried once before giving up.
+        /// </summary>
+        static TcpListener OpenPasv(out int p)
+        {
+            for (int t = 0; ; t++)
+            {
+                p = NextPasvPort();
+                var ls = new TcpListener(IPAddress.Any, p);
+                try { ls.Start(); return ls; }
+                catch (SocketException) { if (t >= PasvHi - PasvLo) throw; }
+            }
+        }
+
         void Serve(TcpClient c)
         {
             var ip = ((IPEndPoint)c.Client.RemoteEndPoint).Address.ToString();
@@ -75,8 +90,8 @@ namespace Syderio
                         case "USER": send("331 need password"); break;
                         case "PASS":
                             // The user name is never checked, and a registered address passes with
-                            // any password.
-                            if (authed || arg == "PASSWORD_PLACEHOLDER") { authed = true; send("230 ok"); }
+                            // any password. Anyone else needs the receive password (DavServer.Password).
+                            if (authed || arg == DavServer.Password) { authed = true; send("230 ok"); }
                             else { Log.W("FTP: 거절 " + ip); send("530 no"); }
                             break;
                         case "SYST": send("215 UNIX Type: L8"); break;
@@ -126,8 +141,7 @@ namespace Syderio
                             // Only one passive listener stays open per session; a new PASV or EPSV
                             // replaces it.
                             if (pasv != null) { try { pasv.Stop(); } catch { } }
-                            var pp = NextPasvPort();
-                            pasv = new TcpListener(IPAddress.Any, pp); pasv.Start();
+                            int pp; pasv = OpenPasv(out pp);
                             var v = lip.Split('.');
                             // Port 50510 is sent as 197,78, since 197 × 256 + 78 = 50510.
                             send("227 Entering Passive Mode (" + v[0] + "," + v[1] + "," + v[2] + "," + v[3] + "," + (pp >> 8) + "," + (pp & 255) + ").");
@@ -136,8 +150,7 @@ namespace Syderio
                         case "EPSV":
                         {
                             if (pasv != null) { try { pasv.Stop(); } catch { } }
-                            var pp = NextPasvPort();
-                            pasv = new TcpListener(IPAddress.Any, pp); pasv.Start();
+                            int pp; pasv = OpenPasv(out pp);
                             send("229 Entering Extended Passive Mode (|||" + pp + "|)");
                             break;
                         }
@@ -192,8 +205,9 @@ namespace Syderio
 
         static NetworkStream Accept(ref TcpClient active, TcpListener pasv)
         {
-            // A passive listener, when set, wins over an active connection.
-            if (pasv != null) { pasv.Server.ReceiveTimeout = 15000; var cc = pasv.AcceptTcpClient(); return cc.GetStream(); }
+            // A passive listener, when set, wins over an active connection. The client has 15 s to
+            // open the data connection; after that the transfer gets "425 no data".
+            if (pasv != null) { var ar = pasv.BeginAcceptTcpClient(null, null); if (!ar.AsyncWaitHandle.WaitOne(15000)) return null; return pasv.EndAcceptTcpClient(ar).GetStream(); }
             if (active != null) return active.GetStream();
             return null;
         }
@@ -204,17 +218,22 @@ namespace Syderio
             var name = DavServer.NiceName(ip, rawName);
             var tmp = Path.Combine(dir, "." + Guid.NewGuid().ToString("N") + ".part");
             long got = 0;
-            using (var f = File.Create(tmp))
+            try
             {
-                var buf = new byte[65536]; int r;
-                // Each read waits at most 60 s. A stalled upload throws, and the client gets 451.
-                d.ReadTimeout = 60000;
-                while ((r = d.Read(buf, 0, buf.Length)) > 0) { f.Write(buf, 0, r); got += r; }
+                using (var f = File.Create(tmp))
+                {
+                    var buf = new byte[65536]; int r;
+                    // Each read waits at most 60 s. A stalled upload throws, the part file is
+                    // removed, and the client gets 451.
+                    d.ReadTimeout = 60000;
+                    while ((r = d.Read(buf, 0, buf.Length)) > 0) { f.Write(buf, 0, r); got += r; }
+                }
             }
+            catch { try { File.Delete(tmp); } catch { } throw; }
             // An empty upload leaves no file and calls no onNew, yet the client still gets 226.
             if (got == 0) { File.Delete(tmp); return; }
-            var dst = DavServer.UniquePublic(dir, name); // 같은 초에 받은 두 장이 서로 덮어 지우지 않게
-            File.Move(tmp, dst);
+            string dst;
+            lock (DavServer.NameLk) { dst = DavServer.UniquePublic(dir, name); File.Move(tmp, dst); } // 같은 초에 받은 두 장이 서로 덮어 지우지 않게
             Log.W("FTP 받음: " + dst + " (" + got + "바이트)");
             if (onNew != null) try { onNew(dst); } catch { }
         }

@@ -277,15 +277,18 @@ namespace Syderio
                     var ep = new IPEndPoint(IPAddress.Any, 0);
                     var resp = u.Receive(ref ep);
                     string value = "";
-                    // Every OCTET STRING tag (0x04) is tried and the last one that fits wins. When
-                    // the reply carries no string value, that can be the community string itself.
+                    // Every OCTET STRING tag (0x04) after the community string is tried and the
+                    // last one that fits wins. The first one is the community string itself, so a
+                    // reply with no string value gives "".
+                    int after = -1;
                     for (int k = 0; k < resp.Length - 2; k++)
                     {
-                        if (resp[k] != 0x04) continue;
+                        if (resp[k] != 0x04 || k < after) continue;
                         int l = resp[k + 1], j = k + 2;
                         // Long-form length: the low 7 bits give how many big-endian length bytes
                         // follow.
                         if ((l & 0x80) != 0) { int n = l & 0x7f; l = 0; for (int i = 0; i < n && j < resp.Length; i++) l = (l << 8) | resp[j++]; }
+                        if (after < 0) { after = j + l; continue; }
                         if (l > 0 && j + l <= resp.Length) value = Encoding.UTF8.GetString(resp, j, l);
                     }
                     // Returns "" on timeout or any error.
@@ -559,10 +562,12 @@ namespace Syderio
             var until = DateTime.Now.AddSeconds(10);
             foreach (var t in ths) { var left = until - DateTime.Now; if (left > TimeSpan.Zero) t.Join(left); }
             P(100);
-            lock (lk) found = found.ToList();
+            // A copy taken under the lock: threads still running after the deadline go on adding
+            // to found, not to the list being sorted.
+            List<CopierInfo> res; lock (lk) res = found.ToList();
             // Devices with a known maker come first, then devices sort by the last two octets:
             // x.x.1.20 gives 276.
-            return found.OrderBy(c => c.Maker == "unknown" ? 1 : 0).ThenBy(c => { var q = c.Ip.Split('.'); return int.Parse(q[2]) * 256 + int.Parse(q[3]); }).ToList();
+            return res.OrderBy(c => c.Maker == "unknown" ? 1 : 0).ThenBy(c => { var q = c.Ip.Split('.'); return int.Parse(q[2]) * 256 + int.Parse(q[3]); }).ToList();
         }
     }
 }

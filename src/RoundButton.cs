@@ -96,7 +96,7 @@ namespace Syderio
             Color face = !Enabled && flat ? Color.FromArgb(214, 205, 194) : BackColor;
             // Disabled text is faded 55% toward the face when flat, or set to a fixed pale colour
             // when raised.
-            Color fore = Enabled ? ForeColor : flat ? Mix(ForeColor, BackColor, 0.55f) : Color.FromArgb(250, 246, 240);
+            Color fore = Enabled ? ForeColor : flat ? Mix(ForeColor, face, 0.55f) : Color.FromArgb(250, 246, 240);
             // On hover a flat face moves 60% toward Tint, and a raised face lightens 10% toward
             // white.
             if (hot && Enabled) face = Mix(face, flat ? Skin.Tint : Color.White, flat ? 0.6f : 0.1f);

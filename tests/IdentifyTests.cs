@@ -21,6 +21,16 @@ public class IdentifyTests
     }
 
     [Fact]
+    public void Without_a_device_description_the_model_is_the_system_description()
+    {
+        using (var cp = Lab.Copier("127.0.1.4", "canon", "iR-ADV C3530"))
+        {
+            cp.HostMib = false;
+            Assert.Equal("Canon iR-ADV C3530", Net.Identify("127.0.1.4").Model);
+        }
+    }
+
+    [Fact]
     public void Nobody_at_an_address_means_no_open_port()
     {
         Assert.False(Net.PortOpen("127.0.1.9", 80, 1000));

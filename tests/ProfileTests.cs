@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.Serialization;
 using Syderio;
 using Syderio.Fax;
 using Xunit;
@@ -77,6 +78,35 @@ public class ProfileTests : IDisposable
             Assert.Equal(new[] { 77 }, shared.Book.Single(e => e.Kind == "group").Members);
             Assert.False(spa.Forward.On);
             Assert.False(FaxSettings.Exists);
+        }
+    }
+
+    [Fact]
+    public void Self_heal_moves_every_copier_to_the_new_pc_address_a_canon_after_another_too()
+    {
+        using (var spa = Lab.Copier("127.0.5.5", "spa"))
+        using (var canon = Lab.Copier("127.0.5.6", "canon", "iR-ADV C5535"))
+        {
+            var st = new FaxSettings { PcIp = "127.0.0.99" };            // the address this PC had
+            foreach (var cp in new[] { spa, canon })
+            {
+                cp.Book.Add(new StandIn.Copier.Entry { No = 40, Name = "Fax Tree_127.0.0.99", Host = "127.0.0.99", Port = st.FaxPort });
+                cp.Book.Add(new StandIn.Copier.Entry { No = 41, Kind = "group", Name = "Fax Tree", Members = { 40 } });
+                cp.Forward.On = true; cp.Forward.Dest = 41;
+            }
+            var c = new FaxCopier { Ip = "127.0.5.6", Name = "캐논 iR-ADV C5535", Maker = "canon", User = "Administrator", AbbrNo = "40", EntryName = "Fax Tree_127.0.0.99" };
+            c.SetPw("7654321");
+            st.Copiers = new List<FaxCopier> { new FaxCopier { Ip = "127.0.5.5", Name = "신도리코 D452", Maker = "sindoh", AbbrNo = "40", EntryName = "Fax Tree_127.0.0.99" }, c };
+            st.Save();
+            typeof(Agent).GetMethod("SelfHeal", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(FormatterServices.GetUninitializedObject(typeof(Agent)), null);
+            string now = Net.PcIpFor("127.0.5.6");
+            Assert.Equal(now, FaxSettings.Load().PcIp);
+            foreach (var cp in new[] { spa, canon })
+            {
+                var to = cp.Book.Single(e => e.No == cp.Forward.Dest);
+                Assert.True(cp.Forward.On);
+                Assert.Equal(new[] { now }, cp.Book.Where(e => to.Members.Contains(e.No)).Select(e => e.Host));
+            }
         }
     }
 

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using Syderio;
 using Xunit;
@@ -48,5 +49,46 @@ public class ReceiveTests
         Assert.True(done.Wait(5000));
         Assert.EndsWith(".tif", got);
         Assert.Equal(body, File.ReadAllBytes(got));
+    }
+
+    // One FTP command on an open control connection; returns the reply line (null when the server hung up).
+    static string Ftp(TcpClient c, StreamReader r, string line)
+    {
+        var b = System.Text.Encoding.ASCII.GetBytes(line + "\r\n");
+        c.GetStream().Write(b, 0, b.Length);
+        return r.ReadLine();
+    }
+
+    [Fact]
+    public void Ftp_transfer_without_a_data_connection_gets_425_and_the_session_goes_on()
+    {
+        new FtpServer(18934, Lab.Folder, () => new List<string>(), p => { }).Start();
+        using (var c = new TcpClient("127.0.0.1", 18934) { ReceiveTimeout = 30000 })
+        {
+            var r = new StreamReader(c.GetStream());
+            Assert.StartsWith("220", r.ReadLine());
+            Assert.StartsWith("227", Ftp(c, r, "PASV"));
+            Assert.StartsWith("425", Ftp(c, r, "STOR x.tif"));
+            Assert.StartsWith("200", Ftp(c, r, "NOOP"));
+        }
+    }
+
+    [Fact]
+    public void Ftp_passive_ports_held_by_another_session_are_skipped()
+    {
+        new FtpServer(18935, Lab.Folder, () => new List<string>(), p => { }).Start();
+        using (var a = new TcpClient("127.0.0.1", 18935))
+        using (var b = new TcpClient("127.0.0.1", 18935))
+        {
+            var ra = new StreamReader(a.GetStream()); var rb = new StreamReader(b.GetStream());
+            ra.ReadLine(); rb.ReadLine();
+            string held = Ftp(a, ra, "PASV");
+            for (int i = 0; i <= FtpServer.PasvHi - FtpServer.PasvLo; i++)
+            {
+                string got = Ftp(b, rb, "PASV");
+                Assert.StartsWith("227", got);
+                Assert.NotEqual(held, got);
+            }
+        }
     }
 }

@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using Syderio;
+using Syderio.Fax;
 using Xunit;
 
 // Sindoh/Konica copiers forward received faxes to this PC (SetupForm.InstallWork's first branch), and the fax box.
@@ -49,6 +50,20 @@ public class SindohTests
             Assert.True(SindohFaxBox.ClassicSetForwardToGroup(c.Ip, label, "Always", "Pdf", false));
             Assert.Equal("PDF", SindohFaxBox.LastFileFormat);
             Assert.StartsWith("%PDF", File.ReadAllText(Received("127.0.2.3", 18942, () => cp.Receive(Lab.Fax("x"), "", DateTime.Now))));
+        }
+    }
+
+    [Fact]
+    public void A_copier_at_an_unregistered_address_gets_in_with_the_password_of_this_install()
+    {
+        using (var cp = Lab.Copier("127.0.2.13", "spa"))
+        {
+            var st = new FaxSettings();
+            Assert.NotEqual(st.DavPw, new FaxSettings().DavPw);
+            DavServer.Password = st.DavPw;                       // as the agent starts it
+            int id = Drivers.For(new CopierInfo { Ip = "127.0.2.13" }).AddWebdav("127.0.0.1", new DavInfo { Port = 18943, Pw = st.DavPw }, "Fax Tree_127.0.0.1", new HashSet<string>());
+            SindohFaxBox.SetForwardToGroup("127.0.2.13", SindohFaxBox.EnsureGroupMember("127.0.2.13", "Fax Tree", id.ToString()), "Interrupt", "Pdf", false);
+            Assert.StartsWith("%PDF", File.ReadAllText(Received("127.0.2.99", 18943, () => cp.Receive(Lab.Fax("x"), "", DateTime.Now))));
         }
     }
 

@@ -63,7 +63,7 @@ namespace Syderio.Fax {
             // 직접 받기가 있으면 팩스 수신 서버도 띄움
             FaxSettings sc = FaxSettings.Load();
             if (sc.Copiers.Any(x => x.Push)) {
-                DavServer.Kind = "Fax";
+                DavServer.Kind = "Fax"; DavServer.Password = sc.DavPw;
                 try {
                     int faxPort = sc.FaxPort;
                     Func<string> faxSafe = FaxSafeFolder;
@@ -148,6 +148,8 @@ namespace Syderio.Fax {
                     ui.Post(__ => tray.ShowBalloonTip(4000, "Fax Tree", "업데이트 완료! 다시 시작해요", ToolTipIcon.Info), null);
                     System.Diagnostics.Process.Start(FSys.HomeExe, "--agent");
                     Thread.Sleep(300);
+                    // Exit skips the finally below, so the download is removed here.
+                    try { File.Delete(zip); Directory.Delete(tmp, true); } catch { }
                     tray.Visible = false; Environment.Exit(0);
                 } catch (Exception ex) {
                     FLog.W("자동 업데이트 실패: " + ex.Message); updating = false;
@@ -238,7 +240,7 @@ namespace Syderio.Fax {
                         if (c.Maker == "canon") {
                             if (!changed) continue;
                             string entryC = SetupForm.PcBookName(s.BookName, cur);
-                            var cd = new DavInfo() { Port = s.FaxPort, WellUse = false };
+                            var cd = new DavInfo() { Port = s.FaxPort, WellUse = false, Pw = s.DavPw };
                             CanonDriver cv = new CanonDriver(c.Ip) { AdminUser = c.User, AdminPw = c.Pw, Aid = "2" };
                             int num = cv.AddWebdav(cur, cd, entryC, part);
                             int rg = cv.EnsureGroupMember("Fax Tree", num);
@@ -252,7 +254,7 @@ namespace Syderio.Fax {
                             continue;
                         }
                         IDriver drv = Drivers.For(new CopierInfo() { Ip = c.Ip, Maker = c.Maker });
-                        var di = new DavInfo() { Port = s.FaxPort, WellUse = false };
+                        var di = new DavInfo() { Port = s.FaxPort, WellUse = false, Pw = s.DavPw };
                         int abbr = drv.AddWebdav(cur, di, entry, part);
                         if (!Drivers.IsSpa(c.Ip)) SindohFaxBox.ClassicEnsureGroup(c.Ip, s.BookName, abbr.ToString());
                         else SindohFaxBox.EnsureGroupMember(c.Ip, s.BookName, abbr.ToString());

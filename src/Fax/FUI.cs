@@ -55,7 +55,7 @@ namespace Syderio.Fax {
       // ClientSize is set here first because the header width is read from it.
       using(var f=new Form{Text="Fax Tree",FormBorderStyle=FormBorderStyle.FixedDialog,StartPosition=FormStartPosition.CenterParent,MinimizeBox=false,MaximizeBox=false,BackColor=Paper,ClientSize=new Size(S(560),S(360))}){
         var head=new Panel{BackColor=Red,Location=new Point(0,0),Size=new Size(f.ClientSize.Width,S(70))};
-        head.Paint+=(s,e)=>TextRenderer.DrawText(e.Graphics,title,F(16,true),new Rectangle(S(22),0,head.Width-S(30),head.Height),Color.White,TextFormatFlags.VerticalCenter);
+        head.Paint+=(s,e)=>{using(var hf=F(16,true))TextRenderer.DrawText(e.Graphics,title,hf,new Rectangle(S(22),0,head.Width-S(30),head.Height),Color.White,TextFormatFlags.VerticalCenter);};
         f.Controls.Add(head);
         f.Controls.Add(new Label{Text=text,Font=F(12,true),ForeColor=Ink,BackColor=Paper,Location=new Point(S(24),S(88)),Size=new Size(S(512),S(190))});
         var ok=Big("확인");ok.BackColor=Color.FromArgb(228,87,12); // 주황이라 글씨 흰색(=ForeColor) 고정
@@ -65,7 +65,7 @@ namespace Syderio.Fax {
     public static bool Confirm(IWin32Window owner,string title,string text,string yes,string no){
       using(var f=new Form{Text="Fax Tree",FormBorderStyle=FormBorderStyle.FixedDialog,StartPosition=FormStartPosition.CenterParent,MinimizeBox=false,MaximizeBox=false,BackColor=Paper,ClientSize=new Size(S(560),S(360))}){
         var head=new Panel{BackColor=Red,Location=new Point(0,0),Size=new Size(f.ClientSize.Width,S(70))};
-        head.Paint+=(s,e)=>TextRenderer.DrawText(e.Graphics,title,F(16,true),new Rectangle(S(22),0,head.Width-S(30),head.Height),Color.White,TextFormatFlags.VerticalCenter);
+        head.Paint+=(s,e)=>{using(var hf=F(16,true))TextRenderer.DrawText(e.Graphics,title,hf,new Rectangle(S(22),0,head.Width-S(30),head.Height),Color.White,TextFormatFlags.VerticalCenter);};
         f.Controls.Add(head);
         f.Controls.Add(new Label{Text=text,Font=F(12,true),ForeColor=Ink,BackColor=Paper,Location=new Point(S(24),S(88)),Size=new Size(S(512),S(190))});
         var ok=Big(yes);ok.BackColor=Color.FromArgb(228,87,12);ok.DialogResult=DialogResult.OK;ok.Location=new Point(S(24),S(286));ok.Size=new Size(S(330),S(56));

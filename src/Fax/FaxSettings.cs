@@ -21,6 +21,7 @@ namespace Syderio.Fax
         public string BookName = "Fax Tree";
         public string FileFormat = "Pdf";
         public string PrintMode = "Interrupt";
+        public string DavPw = Guid.NewGuid().ToString("N").Substring(0, 16);   // 복사기가 이 PC로 보낼 때 쓰는 비밀번호 (설치마다 새로)
         public List<FaxCopier> Copiers = new List<FaxCopier>();
 
         static string FilePath { get { return Path.Combine(FLog.Dir, "settings.json"); } }

@@ -45,7 +45,7 @@ namespace Syderio.Fax
         // 팩스 보드가 없는 복사기 IP
         HashSet<string> NoFax = new HashSet<string>();
 
-        bool installing;
+        bool installing, removing;
 
         // 왼쪽 단계 표시의 현재 단계
         int StepNow()
@@ -289,10 +289,10 @@ namespace Syderio.Fax
             go.Click += (s, e) => Install();
             FormClosing += (s, e) =>
             {
-                if (installing)
+                if (installing || removing)
                 {
                     e.Cancel = true;
-                    status.Text = "설치하는 중이에요. 끝날 때까지 잠깐만 기다려 주세요.";
+                    status.Text = (removing ? "지우는" : "설치하는") + " 중이에요. 끝날 때까지 잠깐만 기다려 주세요.";
                 }
             };
             body.Controls.Add(go);
@@ -323,6 +323,7 @@ namespace Syderio.Fax
                     if (!FUI.Confirm(this, "Fax Tree를 지울까요?",
                             "이 PC에서 Fax Tree를 지우고,\n복사기에 넣어 둔 우리 주소록·그룹도 깔끔하게 정리할게요.\n\n받아 둔 팩스 PDF는 그대로 남아요 :)",
                             "네, 지울게요", "아니요")) return;
+                    removing = true;                        // 지우는 동안 창을 닫지 않게
                     un.Enabled = false;
                     go.Enabled = false;
                     refind.Enabled = false;
@@ -343,7 +344,7 @@ namespace Syderio.Fax
                     poll.Tick += (s2, e2) =>
                     {
                         if (t.IsAlive) return;
-                        poll.Stop();
+                        poll.Stop(); removing = false;
                         WaitEnd();
                         Cursor = Cursors.Default;
                         status.Text = "다 지웠어요.";
@@ -376,7 +377,7 @@ namespace Syderio.Fax
 
         void Find()
         {
-            RowsClear();
+            RowsClear(); found = new List<CopierInfo>();   // 줄과 목록을 같이 비움 (찾는 동안 직접 넣은 것도 짝이 맞게)
             // Both buttons stay disabled until the results are in, so a second search or an
             // install cannot run against a half-built list.
             go.Enabled = false; refind.Enabled = false;
@@ -400,12 +401,16 @@ namespace Syderio.Fax
                 }
                 BeginInvoke(new Action(() =>
                 {
-                    // found and NoFax are replaced only here on the UI thread, together with the
-                    // rows, so the index pairing with checks holds.
-                    found = canon; NoFax = noFax;
-                    foreach (var c in canon)
+                    // found and the rows are appended only here on the UI thread, together, so the
+                    // index pairing with checks holds. A copier added by IP during the search
+                    // keeps its row.
+                    NoFax = noFax;
+                    foreach (var c in canon.Where(x => !found.Any(f => f.Ip == x.Ip)).ToList())
+                    {
+                        found.Add(c);
                         RowAdd(c, noFax.Contains(c.Ip) ? c.Ip + " · 팩스 옵션이 없습니다" : c.Ip,
                                noFax.Contains(c.Ip), true);
+                    }
                     status.Text = found.Count == 0
                         ? "팩스를 받을 복사기를 못 찾았어요. 복사기가 켜져 있는지 확인하고 '다시 찾기'를 눌러 주세요.\n(지금은 캐논·신도리코 돼요. 리코는 준비 중)"
                         : "복사기 " + found.Count + "대를 찾았어요.";
@@ -581,7 +586,7 @@ namespace Syderio.Fax
                         if (st.PcIp != "") fwdTo.Add(st.PcIp);                      // 옛 PC IP도 (바꿨을 때)
                         st.PcIp = pcIp;                                             // 바뀌면 자동 갱신
                         int myId;
-                        try { myId = Drivers.For(c).AddWebdav(pcIp, new DavInfo { Port = st.FaxPort, WellUse = false }, myName, fwdTo); }
+                        try { myId = Drivers.For(c).AddWebdav(pcIp, new DavInfo { Port = st.FaxPort, WellUse = false, Pw = st.DavPw }, myName, fwdTo); }
                         catch (DuplicateNameException de)
                         {
                             // 이 이름이 이미 등록됨 — 이 PC로 바꾸시려는 경우 주소만 고쳐 씀
@@ -589,7 +594,7 @@ namespace Syderio.Fax
                                     c.Name + " 주소록에 '" + myName + "' 이름이 이미 있어요.\n지금은 다른 주소(" + de.Addr + ")로 팩스가 가게 돼 있어요.\n\n이 PC(" + pcIp + ")로 오도록 바꿀까요?",
                                     "이 PC로 바꾸기", "그대로 두기")))
                             {
-                                myId = Drivers.For(c).AddWebdav(pcIp, new DavInfo { Port = st.FaxPort, WellUse = false }, myName, new HashSet<string>(fwdTo) { "*" });
+                                myId = Drivers.For(c).AddWebdav(pcIp, new DavInfo { Port = st.FaxPort, WellUse = false, Pw = st.DavPw }, myName, new HashSet<string>(fwdTo) { "*" });
                                 FLog.W("같은 이름 주소록을 이 PC로 덮어씀 " + c.Ip + " '" + myName + "' (전 주소 " + de.Addr + ")");
                             }
                             else throw;                                             // 안 바꾸기 → 이 복사기는 건너뜀
@@ -838,7 +843,7 @@ namespace Syderio.Fax
                 string myName = PcBookName(st.BookName, myIp);      // PC별 이름 (_IP)
                 string res = "http://" + myIp + ":" + st.FaxPort;
                 var drv = new CanonDriver(c.Ip) { AdminUser = user, AdminPw = pw, Aid = "2" };
-                int myId = drv.AddWebdav(myIp, new DavInfo { Port = st.FaxPort, WellUse = false }, myName, fwdTo);
+                int myId = drv.AddWebdav(myIp, new DavInfo { Port = st.FaxPort, WellUse = false, Pw = st.DavPw }, myName, fwdTo);
                 int gCode = drv.EnsureGroupMember("Fax Tree", myId);   // 멤버 = 주소리스트02(myId) → 그룹 = 그 번호
                 box.Login();                                        // 그룹 작업이 로그인을 밀어내므로 다시
                 var fwd = box.ForwardState("Fax Tree");

@@ -46,8 +46,8 @@ namespace Syderio.Fax
                             var d = new CanonDriver(c.Ip) { AdminUser = c.User, AdminPw = c.Pw, Aid = "2" };
                             // 그룹에서 내 PC만 뺀다 — 비면 전달도 끈다
                             bool inGroup = int.TryParse(c.AbbrNo, out int gq);
-                            bool groupEmpty = false, forwardOff = false;
-                            if (inGroup) { try { d.RemoveGroupMember("Fax Tree", gq, out groupEmpty); } catch (Exception eg) { FLog.W("캐논 그룹 멤버 빼기 오류 " + c.Ip + ": " + eg.Message); } }
+                            bool groupEmpty = false, forwardOff = false, leftGroup = false;
+                            if (inGroup) { try { d.RemoveGroupMember("Fax Tree", gq, out groupEmpty); leftGroup = true; } catch (Exception eg) { groupEmpty = false; FLog.W("캐논 그룹 멤버 빼기 오류 " + c.Ip + ": " + eg.Message); } }
                             // Forwarding is turned off only when this PC was the last group
                             // member, because other PCs still receive through it.
                             if (groupEmpty)
@@ -60,7 +60,7 @@ namespace Syderio.Fax
                             // removal.
                             bool idGone = inGroup && d.RemoveId(gq);   // 복사기에서 지운 것만 말한다
                             Results.Add(c.Name + ": " +
-                                (groupEmpty ? "그룹·전달 정리(마지막 PC)" : "그룹에서 내 PC만 뺌") + " · " +
+                                (!leftGroup ? "그룹에서 못 뺌" : !groupEmpty ? "그룹에서 내 PC만 뺌" : forwardOff ? "그룹·전달 정리(마지막 PC)" : "그룹 정리(마지막 PC) · 전달은 못 끔") + " · " +
                                 (idGone ? "주소록 지움" : "주소록 없음"));
                             continue;
                         }

@@ -27,6 +27,7 @@ namespace StandIn
     {
         public readonly string Ip, Kind, Model;
         public bool Fax = true, MemoryRx = true;
+        public bool HostMib = true;      // false: no hrDeviceDescr, as on devices without the host resources MIB
         public string AdminUser = "Administrator", AdminPw;
         public string BoxNo = "1";
 
@@ -219,7 +220,7 @@ namespace StandIn
             var vbl = tlv(e2.Item2 + e2.Item3); var vb = tlv(vbl.Item2); var oid = tlv(vb.Item2);
             byte[] oidBytes = q.Skip(oid.Item2).Take(oid.Item3).ToArray();
             string dotted = OidText(oidBytes);
-            string val = dotted == "1.3.6.1.2.1.1.1.0" ? Descr : dotted == "1.3.6.1.2.1.25.3.2.1.3.1" ? DeviceDescr : null;
+            string val = dotted == "1.3.6.1.2.1.1.1.0" ? Descr : dotted == "1.3.6.1.2.1.25.3.2.1.3.1" && HostMib ? DeviceDescr : null;
             byte[] value = val == null ? new byte[] { 0x05, 0x00 } : Tlv(0x04, Encoding.UTF8.GetBytes(val));
             var body = Cat(Tlv(0x02, q.Skip(id.Item2).Take(id.Item3).ToArray()), Tlv(0x02, new byte[] { (byte)(val == null ? 2 : 0) }), Tlv(0x02, new byte[] { (byte)(val == null ? 1 : 0) }),
                 Tlv(0x30, Tlv(0x30, Cat(Tlv(0x06, oidBytes), value))));
