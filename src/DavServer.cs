@@ -23,7 +23,7 @@ namespace Syderio
         public static string Kind = "Scan";
         // 등록된 주소가 아닌 곳이 아이디 sydnc와 함께 보낼 비밀번호 — 설치마다 새로 만든 설정 값(FaxSettings.DavPw)을 에이전트가 넣음
         public static string Password = Guid.NewGuid().ToString("N");
-        internal static readonly object NameLk = new object();   // 받은 파일 이름 고르기·옮기기 (FTP도 같이)
+        internal static readonly object NameLock = new object();   // 받은 파일 이름 고르기·옮기기 (FTP도 같이)
         readonly Action<string> onNew;
         TcpListener l;
         public DavServer(int port, Func<string> folder, Func<ICollection<string>> allowed, Action<string> onNew)
@@ -100,14 +100,13 @@ namespace Syderio
             var hb = Encoding.ASCII.GetBytes(sb.ToString());
             s.Write(hb, 0, hb.Length); s.Write(bb, 0, bb.Length); s.Flush();
         }
-        static string Unique(string dir, string name) { return UniquePublic(dir, name); }
 
         /// <summary>같은 이름이 있으면 (2)(3)… 붙이기 — 같은 초에 여러 장 받아도 서로 덮어 지우지 않게</summary>
-        public static string UniquePublic(string dir, string name)
+        public static string Unique(string dir, string name)
         {
-            string dst = Path.Combine(dir, name), stem = Path.GetFileNameWithoutExtension(name), ext2 = Path.GetExtension(name);
+            string dst = Path.Combine(dir, name), stem = Path.GetFileNameWithoutExtension(name), ext = Path.GetExtension(name);
             // If "a.pdf" exists, tries "a(2).pdf", then "a(3).pdf", and so on.
-            for (int i = 2; File.Exists(dst); i++) dst = Path.Combine(dir, stem + "(" + i + ")" + ext2);
+            for (int i = 2; File.Exists(dst); i++) dst = Path.Combine(dir, stem + "(" + i + ")" + ext);
             return dst;
         }
         public static string NiceName(string ip, string rawName)
@@ -117,7 +116,7 @@ namespace Syderio
             var ext = Path.GetExtension(stem);
             if (ext == "") ext = ".pdf";
             // Only the extension of the sent name survives. "report.JPG" becomes "yyyy-MM-dd HH.mm
-            // Scan.JPG" in local time, so uploads within the same minute rely on UniquePublic.
+            // Scan.JPG" in local time, so uploads within the same minute rely on Unique.
             return DateTime.Now.ToString("yyyy-MM-dd HH.mm") + " " + Kind + ext;
         }
 
@@ -144,8 +143,8 @@ namespace Syderio
                 // send exactly this Basic Authorization header: the user and password the
                 // drivers write into the copier's entry.
                 bool known = allowed().Contains(ip), authorized = known || ip == "127.0.0.1" || authHdr == "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes("sydnc:" + Password));
-                if (authorized && !known && ip != "127.0.0.1" && method == "PUT") { var ok = OnOtherSource; if (ok != null) { try { ok(ip); } catch { } } } // 목록에 없는 곳에서 아이디·비밀번호로 보내 왔음
-                if (authorized && known && method == "PUT") { var ok = OnKnownSource; if (ok != null) { try { ok(ip); } catch { } } } // 목록에 있는 곳에서 보내 왔음
+                if (authorized && !known && ip != "127.0.0.1" && method == "PUT") { var handler = OnOtherSource; if (handler != null) { try { handler(ip); } catch { } } } // 목록에 없는 곳에서 아이디·비밀번호로 보내 왔음
+                if (authorized && known && method == "PUT") { var handler = OnKnownSource; if (handler != null) { try { handler(ip); } catch { } } } // 목록에 있는 곳에서 보내 왔음
                 if (authorized && method == "PUT") { Put(s, path, len, chunked, ip); }
                 else
                 {
@@ -170,8 +169,8 @@ namespace Syderio
                         else Send(s, 207, "Multi-Status", "<?xml version=\"1.0\" encoding=\"utf-8\"?><D:multistatus xmlns:D=\"DAV:\"><D:response><D:href>" + Uri.EscapeUriString(path) + "</D:href><D:propstat><D:prop><D:resourcetype><D:collection/></D:resourcetype></D:prop><D:status>HTTP/1.1 200 OK</D:status></D:propstat></D:response></D:multistatus>");
                         break;
                     case "HEAD": case "GET":
-                        var l2 = path.TrimEnd('/').Split('/').Last();
-                        if (!path.EndsWith("/") && l2.Contains('.')) Send(s, 404, "Not Found"); else Send(s, 200, "OK");
+                        var last = path.TrimEnd('/').Split('/').Last();
+                        if (!path.EndsWith("/") && last.Contains('.')) Send(s, 404, "Not Found"); else Send(s, 200, "OK");
                         break;
                     case "MKCOL":
                     case "MOVE":
@@ -235,7 +234,7 @@ namespace Syderio
             // have no length to check.
             if (!chunked && got != len) { File.Delete(tmp); Log.W("웹데브 받기 끊김: " + name + " (" + got + "/" + len + ")"); Send(s, 400, "Bad Request"); return; }
             string dst;
-            lock (NameLk) { dst = Unique(dir, name); File.Move(tmp, dst); } // 같은 분에 두 장이 같이 끝나도 같은 이름을 고르지 않게
+            lock (NameLock) { dst = Unique(dir, name); File.Move(tmp, dst); } // 같은 분에 두 장이 같이 끝나도 같은 이름을 고르지 않게
             Log.W("웹데브 받음: " + dst + " (" + got + "바이트)");
             // The 201 goes out before onNew runs, but the next request on this connection waits
             // for onNew.

@@ -17,7 +17,7 @@ namespace Syderio
         /// Passive data ports, both ends inclusive, 21 in all.
         /// </summary>
         public const int PasvLo = 50500, PasvHi = 50520;
-        static int pasvNext = PasvLo; static readonly object pasvLk = new object();
+        static int pasvNext = PasvLo; static readonly object pasvLock = new object();
         readonly int port;
         readonly Func<string> folder;
         readonly Func<ICollection<string>> allowed;
@@ -46,7 +46,7 @@ namespace Syderio
         {
             // Ports are handed out round-robin across all sessions: 50500, 50501 … 50520, then
             // back to 50500.
-            lock (pasvLk) { int p = pasvNext++; if (pasvNext > PasvHi) pasvNext = PasvLo; return p; }
+            lock (pasvLock) { int p = pasvNext++; if (pasvNext > PasvHi) pasvNext = PasvLo; return p; }
         }
 
         /// <summary>
@@ -69,7 +69,7 @@ namespace Syderio
             var ip = ((IPEndPoint)c.Client.RemoteEndPoint).Address.ToString();
             // The PASV reply advertises the local address the client reached, so the data
             // connection uses the same interface. This needs a dotted IPv4 address.
-            var lip = ((IPEndPoint)c.Client.LocalEndPoint).Address.ToString();
+            var localIp = ((IPEndPoint)c.Client.LocalEndPoint).Address.ToString();
             // Registered and loopback addresses are authorized before any login.
             var authed = allowed().Contains(ip) || ip == "127.0.0.1";
             TcpListener pasv = null; TcpClient active = null;
@@ -142,7 +142,7 @@ namespace Syderio
                             // replaces it.
                             if (pasv != null) { try { pasv.Stop(); } catch { } }
                             int pp; pasv = OpenPasv(out pp);
-                            var v = lip.Split('.');
+                            var v = localIp.Split('.');
                             // Port 50510 is sent as 197,78, since 197 × 256 + 78 = 50510.
                             send("227 Entering Passive Mode (" + v[0] + "," + v[1] + "," + v[2] + "," + v[3] + "," + (pp >> 8) + "," + (pp & 255) + ").");
                             break;
@@ -233,7 +233,7 @@ namespace Syderio
             // An empty upload leaves no file and calls no onNew, yet the client still gets 226.
             if (got == 0) { File.Delete(tmp); return; }
             string dst;
-            lock (DavServer.NameLk) { dst = DavServer.UniquePublic(dir, name); File.Move(tmp, dst); } // 같은 초에 받은 두 장이 서로 덮어 지우지 않게
+            lock (DavServer.NameLock) { dst = DavServer.Unique(dir, name); File.Move(tmp, dst); } // 같은 초에 받은 두 장이 서로 덮어 지우지 않게
             Log.W("FTP 받음: " + dst + " (" + got + "바이트)");
             if (onNew != null) try { onNew(dst); } catch { }
         }
