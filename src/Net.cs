@@ -160,13 +160,13 @@ namespace Syderio
         public static List<string> ScanHosts()
         {
             var addrs = new List<string>();
-            var headerless = PublicLans().ToDictionary(p => p.Key, p => p.Value); // 공인IP 와이파이: 자기 서브넷만
+            var publicLans = PublicLans().ToDictionary(p => p.Key, p => p.Value); // 공인IP 와이파이: 자기 서브넷만
             var myPrefix = Prefixes();
             foreach (var my in LocalIps())
             {
                 var p = my.Split('.').Select(int.Parse).ToArray();
                 // 서브넷 접두는 22~30 비트로 제한해서 훑는다
-                var bits = headerless.ContainsKey(my) ? headerless[my] : (myPrefix.ContainsKey(my) ? Math.Max(22, Math.Min(30, myPrefix[my])) : 24);
+                var bits = publicLans.ContainsKey(my) ? publicLans[my] : (myPrefix.ContainsKey(my) ? Math.Max(22, Math.Min(30, myPrefix[my])) : 24);
                 uint ip = (uint)(p[0] << 24 | p[1] << 16 | p[2] << 8 | p[3]);
                 // C# takes an int shift count modulo 32, so a zero prefix cannot go through the
                 // shift.
@@ -451,7 +451,7 @@ namespace Syderio
             // SNMP로 제조사를 모르면 웹 첫 화면 내용으로 추측한다
             if (Names.GuessMaker(blob) == "unknown")
             {
-                try { var wm = new Web(); blob += " " + wm.Get("http://" + ip + "/", 4000); } catch { }
+                try { blob += " " + new Web().Get("http://" + ip + "/", 4000); } catch { }
             }
             // 그래도 unknown 이면 다른 웹 주소들도 살펴본다
             if (Names.GuessMaker(blob) == "unknown")
@@ -459,7 +459,7 @@ namespace Syderio
                 foreach (var u in new[] { "http://" + ip + "/wcd/index.html", "https://" + ip + "/", "https://" + ip + "/wcd/index.html",
                                           "http://" + ip + ":8000/", "https://" + ip + ":8443/" })
                 {
-                    try { var wm = new Web(); var body = wm.Get(u, 4000); blob += " " + body;
+                    try { blob += " " + new Web().Get(u, 4000);
                         if (Names.GuessMaker(blob) != "unknown") {
                             Log.W("기종 찾기(SNMP 없음): " + ip + " → " + u + " 로 알아냄");
                             break;
@@ -478,8 +478,7 @@ namespace Syderio
                 foreach (var u in new[] { "http://" + ip + "/wcd/top.xml", "https://" + ip + "/wcd/top.xml" })
                 {
                     try {
-                        var wm = new Web();
-                        var body = wm.Get(u, 4000);
+                        var body = new Web().Get(u, 4000);
                         var pm = System.Text.RegularExpressions.Regex.Match(body ?? "", @"<ProductName>\s*([^<]+?)\s*</ProductName>");
                         if (pm.Success) { model = pm.Groups[1].Value; blob += " " + model; Log.W("기종 찾기(top.xml): " + ip + " → " + model); break; }
                     } catch { }
@@ -512,10 +511,10 @@ namespace Syderio
         public static List<CopierInfo> FindCopiers(System.Action<string> progress, System.Action<int> pct, System.Action<CopierInfo> onFound)
         {
             // Exceptions thrown by the progress callback are ignored so they cannot stop the scan.
-            Action<int> P = p => { if (pct != null) try { pct(p); } catch { } };
+            Action<int> report = p => { if (pct != null) try { pct(p); } catch { } };
             var addrs = ScanHosts();
             if (progress != null) progress("같은 공유기 안의 기기를 살펴보는 중…");
-            P(5);
+            report(5);
             // 같은 공유기에 있는 기기 찾기 — 빠르게 연결을 동시에 걸고 승낙된 것만 추린다
             var pending = new List<KeyValuePair<string, Socket>>();
             foreach (var a in addrs)
@@ -529,7 +528,7 @@ namespace Syderio
                 catch { }
             }
             // Gives every simultaneous connect 1.2 s while the bar moves from 5 to 27.
-            for (int i = 0; i < 12; i++) { System.Threading.Thread.Sleep(100); P(5 + i * 2); }
+            for (int i = 0; i < 12; i++) { System.Threading.Thread.Sleep(100); report(5 + i * 2); }
             var hits = new List<string>();
             foreach (var kv in pending)
             {
@@ -537,34 +536,34 @@ namespace Syderio
                 try { if (kv.Value.Connected) hits.Add(kv.Key); } catch { }
                 try { kv.Value.Close(); } catch { }
             }
-            P(30);
+            report(30);
             if (progress != null) progress(hits.Count > 0 ? "기기 " + hits.Count + "대 발견 · 어떤 복사기인지 확인 중…" : "기기를 못 찾았어요");
             // 기종 알아내기(SNMP 응답 대기) — 복사기마다 동시에 묻고 10초 예산 안에 받아낸다
             var found = new List<CopierInfo>();
-            var lk = new object();
+            var foundLock = new object();
             int done = 0;
-            var ths = new List<System.Threading.Thread>();
+            var threads = new List<System.Threading.Thread>();
             foreach (var h in hits)
             {
                 var t = new System.Threading.Thread(() =>
                 {
                     CopierInfo c;
                     try { c = Identify(h); } catch { c = new CopierInfo { Ip = h, Maker = "unknown", Model = "" }; }
-                    lock (lk) { found.Add(c); done++; }
+                    lock (foundLock) { found.Add(c); done++; }
                     // With 3 hits and 2 done, progress is 30 + 140/3 = 76.
-                    P(30 + 70 * done / Math.Max(1, hits.Count));
+                    report(30 + 70 * done / Math.Max(1, hits.Count));
                     if (onFound != null) { try { onFound(c); } catch { } }
                 });
-                t.IsBackground = true; t.Start(); ths.Add(t);
+                t.IsBackground = true; t.Start(); threads.Add(t);
             }
             // One 10-second deadline covers all joins, not each thread. Threads still running are
             // background threads, so they don't keep the process alive.
             var until = DateTime.Now.AddSeconds(10);
-            foreach (var t in ths) { var left = until - DateTime.Now; if (left > TimeSpan.Zero) t.Join(left); }
-            P(100);
+            foreach (var t in threads) { var left = until - DateTime.Now; if (left > TimeSpan.Zero) t.Join(left); }
+            report(100);
             // A copy taken under the lock: threads still running after the deadline go on adding
             // to found, not to the list being sorted.
-            List<CopierInfo> res; lock (lk) res = found.ToList();
+            List<CopierInfo> res; lock (foundLock) res = found.ToList();
             // Devices with a known maker come first, then devices sort by the last two octets:
             // x.x.1.20 gives 276.
             return res.OrderBy(c => c.Maker == "unknown" ? 1 : 0).ThenBy(c => { var q = c.Ip.Split('.'); return int.Parse(q[2]) * 256 + int.Parse(q[3]); }).ToList();
