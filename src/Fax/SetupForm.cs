@@ -388,12 +388,11 @@ namespace Syderio.Fax
                 List<CopierInfo> list;
                 try { list = Net.FindCopiers(null); }
                 catch (Exception ex) { FLog.W("찾기 오류: " + ex); list = new List<CopierInfo>(); }
-                // Despite its name, this list holds all three supported makers. The filter's order
-                // is kept, and found, the rows and checks all follow it.
-                var canon = list.Where(c => c.Maker == "canon" || c.Maker == "sindoh" || c.Maker == "konica").ToList();
+                // The filter's order is kept, and found, the rows and checks all follow it.
+                var supported = list.Where(c => c.Maker == "canon" || c.Maker == "sindoh" || c.Maker == "konica").ToList();
                 // 신도리코·코니카: 복사기에 팩스 보드가 있는지 확인해서 없으면 선택 못 하게 하고 알림
                 var noFax = new HashSet<string>();
-                foreach (var c in canon.Where(x => x.Maker != "canon"))
+                foreach (var c in supported.Where(x => x.Maker != "canon"))
                 {
                     // Only false blocks a copier. Null and exceptions leave it selectable.
                     try { bool? has = SindohFaxBox.HasFaxBoard(c.Ip); if (has == false) noFax.Add(c.Ip); }
@@ -405,7 +404,7 @@ namespace Syderio.Fax
                     // index pairing with checks holds. A copier added by IP during the search
                     // keeps its row.
                     NoFax = noFax;
-                    foreach (var c in canon.Where(x => !found.Any(f => f.Ip == x.Ip)).ToList())
+                    foreach (var c in supported.Where(x => !found.Any(f => f.Ip == x.Ip)).ToList())
                     {
                         found.Add(c);
                         RowAdd(c, noFax.Contains(c.Ip) ? c.Ip + " · 팩스 옵션이 없습니다" : c.Ip,
@@ -663,11 +662,11 @@ namespace Syderio.Fax
                     if (r != null) { chosen.Add(r); done.Add(c.Name + canonFmtNote); break; }
                     if (whyCanon == "dup" && canonDupAddr != "" && !canonOverwrite)
                     {
-                        bool ow = Ask(() => FUI.Confirm(this, "이 PC로 바꿀까요?",
+                        bool overwrite = Ask(() => FUI.Confirm(this, "이 PC로 바꿀까요?",
                             c.Name + " 주소록에 '" + st.BookName + "' 이름이 이미 있어요.\n" +
                             "지금은 다른 주소(" + canonDupAddr + ")로 팩스가 가게 돼 있어요.\n\n" +
                             "이 PC로 오도록 바꿀까요?", "이 PC로 바꾸기", "그대로 두기"));
-                        if (ow) { canonOverwrite = true; continue; }
+                        if (overwrite) { canonOverwrite = true; continue; }
                     }
                     if (whyCanon == "dup")
                     {
