@@ -65,11 +65,8 @@ namespace Syderio.Fax {
             if (sc.Copiers.Any(x => x.Push)) {
                 DavServer.Kind = "Fax"; DavServer.Password = sc.DavPw;
                 try {
-                    int faxPort = sc.FaxPort;
-                    Func<string> faxSafe = FaxSafeFolder;
-                    Func<ICollection<string>> faxFaxers = () => FaxSettings.Load().Copiers.Where(x => x.Push).Select(x => x.Ip).ToList();
-                    Action<string> faxNotify = path => ui.Post(_ => tray.ShowBalloonTip(6000, "Fax Tree", "팩스가 도착했어요. 눌러서 폴더 열기", ToolTipIcon.Info), null);
-                    new DavServer(faxPort, faxSafe, faxFaxers, faxNotify).Start();
+                    new DavServer(sc.FaxPort, FaxSafeFolder, () => FaxSettings.Load().Copiers.Where(x => x.Push).Select(x => x.Ip).ToList(),
+                        path => ui.Post(_ => tray.ShowBalloonTip(6000, "Fax Tree", "팩스가 도착했어요. 눌러서 폴더 열기", ToolTipIcon.Info), null)).Start();
                 } catch (Exception ex) { FLog.W("팩스 받기 서버 못 켬: " + ex.Message); }
             }
             // 자동 업데이트: 앱 켜짐 2분 뒤 첫 확인, 이후 6시간마다
@@ -234,28 +231,28 @@ namespace Syderio.Fax {
                         string cur = Net.PcIpFor(c.Ip);
                         if (cur == "") continue; // 경로를 모르면 판단 안 함(거짓 양성 방지)
                         bool changed = cur != oldIp;
-                        HashSet<string> part = new HashSet<string>();
-                        if (oldIp != "") part.Add(oldIp);
+                        HashSet<string> ourIps = new HashSet<string>();
+                        if (oldIp != "") ourIps.Add(oldIp);
                         string entry = c.EntryName != "" ? c.EntryName : SetupForm.PcBookName(s.BookName, cur);
                         if (c.Maker == "canon") {
                             if (!changed) continue;
-                            string entryC = SetupForm.PcBookName(s.BookName, cur);
+                            string canonEntry = SetupForm.PcBookName(s.BookName, cur);
                             var cd = new DavInfo() { Port = s.FaxPort, WellUse = false, Pw = s.DavPw };
                             CanonDriver cv = new CanonDriver(c.Ip) { AdminUser = c.User, AdminPw = c.Pw, Aid = "2" };
-                            int num = cv.AddWebdav(cur, cd, entryC, part);
+                            int num = cv.AddWebdav(cur, cd, canonEntry, ourIps);
                             int rg = cv.EnsureGroupMember("Fax Tree", num);
                             CanonFaxBox cb = new CanonFaxBox(c.Ip, c.User, c.Pw) { Log = m => FLog.W(c.Ip + " " + m) };
                             cb.Login();
                             if (cb.ForwardState("Fax Tree") == "other") cb.DeleteForward();
                             cb.EnableForward(rg, "Fax Tree", s.FileFormat == "Tiff" ? "1" : "2", false);
                             bool removed; if (int.TryParse(c.AbbrNo, out int oldN) && oldN != num) { try { cv.RemoveGroupMember("Fax Tree", oldN, out removed); } catch { } try { cv.RemoveId(oldN); } catch { } }
-                            c.AbbrNo = num.ToString(); c.EntryName = entryC; s.PcIp = cur; s.Save();
+                            c.AbbrNo = num.ToString(); c.EntryName = canonEntry; s.PcIp = cur; s.Save();
                             FLog.W("Fax Tree 자가복구(캐논): PC IP " + cur + "로 그룹 멤버·전달 다시 맞춤 (" + c.Ip + ")");
                             continue;
                         }
                         IDriver drv = Drivers.For(new CopierInfo() { Ip = c.Ip, Maker = c.Maker });
                         var di = new DavInfo() { Port = s.FaxPort, WellUse = false, Pw = s.DavPw };
-                        int abbr = drv.AddWebdav(cur, di, entry, part);
+                        int abbr = drv.AddWebdav(cur, di, entry, ourIps);
                         if (!Drivers.IsSpa(c.Ip)) SindohFaxBox.ClassicEnsureGroup(c.Ip, s.BookName, abbr.ToString());
                         else SindohFaxBox.EnsureGroupMember(c.Ip, s.BookName, abbr.ToString());
                         if (changed) { c.AbbrNo = abbr.ToString(); s.PcIp = cur; s.Save(); FLog.W("Fax Tree 자가복구: PC IP " + cur + "로 주소록·그룹 다시 맞춤 (" + c.Ip + ")"); }
