@@ -18,7 +18,7 @@ namespace Syderio.Fax
 
         // 예약 파일 — MOVEFILE_DELAY_UNTIL_REBOOT, 다음 부팅 때 지움
         [DllImport("kernel32.dll", CharSet = CharSet.Unicode)]
-        static extern bool MoveFileEx(string a, string b, int flags);
+        static extern bool MoveFileEx(string existingFileName, string newFileName, int flags);
 
         public static void Run()
         {
@@ -40,32 +40,32 @@ namespace Syderio.Fax
                         // or nothing.
                         try { myIps.Add(Net.PcIpFor(c.Ip)); } catch { }  // 또는 실제로 이 복사기에 닿는 주소
                         // 주소록 줄 이름 — 찾을 때도 지울 때도 이 이름으로(이 복사기 칸 우선)
-                        var my = c.EntryName != "" ? c.EntryName : SetupForm.PcBookName(s.BookName, s.PcIp);
+                        var myName = c.EntryName != "" ? c.EntryName : SetupForm.PcBookName(s.BookName, s.PcIp);
                         if (c.Maker == "canon")
                         {
                             var d = new CanonDriver(c.Ip) { AdminUser = c.User, AdminPw = c.Pw, Aid = "2" };
                             // 그룹에서 내 PC만 뺀다 — 비면 전달도 끈다
-                            bool inGroup = int.TryParse(c.AbbrNo, out int gq);
+                            bool inGroup = int.TryParse(c.AbbrNo, out int entryNo);
                             bool groupEmpty = false, forwardOff = false, leftGroup = false;
-                            if (inGroup) { try { d.RemoveGroupMember("Fax Tree", gq, out groupEmpty); leftGroup = true; } catch (Exception eg) { groupEmpty = false; FLog.W("캐논 그룹 멤버 빼기 오류 " + c.Ip + ": " + eg.Message); } }
+                            if (inGroup) { try { d.RemoveGroupMember("Fax Tree", entryNo, out groupEmpty); leftGroup = true; } catch (Exception eg) { groupEmpty = false; FLog.W("캐논 그룹 멤버 빼기 오류 " + c.Ip + ": " + eg.Message); } }
                             // Forwarding is turned off only when this PC was the last group
                             // member, because other PCs still receive through it.
                             if (groupEmpty)
                             {
-                                var co = new CanonFaxBox(c.Ip, c.User, c.Pw) { Log = m => FLog.W(c.Ip + " " + m) };
-                                try { co.Login(); forwardOff = co.DeleteForward(); }
-                                catch (Exception e8) { FLog.W("캐논 전달 끄기 오류 " + c.Ip + ": " + e8.Message); }
+                                var box = new CanonFaxBox(c.Ip, c.User, c.Pw) { Log = m => FLog.W(c.Ip + " " + m) };
+                                try { box.Login(); forwardOff = box.DeleteForward(); }
+                                catch (Exception ef) { FLog.W("캐논 전달 끄기 오류 " + c.Ip + ": " + ef.Message); }
                             }
                             // A non-numeric AbbrNo skips both the group step and this entry
                             // removal.
-                            bool idGone = inGroup && d.RemoveId(gq);   // 복사기에서 지운 것만 말한다
+                            bool idGone = inGroup && d.RemoveId(entryNo);   // 복사기에서 지운 것만 말한다
                             Results.Add(c.Name + ": " +
                                 (!leftGroup ? "그룹에서 못 뺌" : !groupEmpty ? "그룹에서 내 PC만 뺌" : forwardOff ? "그룹·전달 정리(마지막 PC)" : "그룹 정리(마지막 PC) · 전달은 못 끔") + " · " +
                                 (idGone ? "주소록 지움" : "주소록 없음"));
                             continue;
                         }
                         var r = SindohFaxBox.CleanupForUninstall(
-                            c.Ip, s.BookName, c.AbbrNo, my, myIps, s.FaxPort); // my는 이 복사기 칸 이름
+                            c.Ip, s.BookName, c.AbbrNo, myName, myIps, s.FaxPort); // myName은 이 복사기 칸 이름
                         Results.Add(c.Name + ": " + r);
                     }
                     catch (Exception ex)
