@@ -223,7 +223,7 @@ namespace Syderio
                 var m = Regex.Match(pg,
                     "fwList\\s*=\\s*\\[\\s*\\{id:(\\d+),wc:(true|false),ft:(\\d+),fn:\"[^\"]*\",dt:(\\d+)");
                 if (!m.Success) return "";
-                bool isFrma = m.Groups[2].Value == "true";
+                bool unconditional = m.Groups[2].Value == "true";
                 string filID = m.Groups[1].Value;
 
                 // 수정 화면을 연다.
@@ -234,8 +234,8 @@ namespace Syderio
                 f["FilID"] = filID;
                 f["InitFlag"] = "0";
                 f["Flag"] = "Init";
-                f["PageMode"] = isFrma ? "EditFwdFax_Data" : "EditFax_Data";
-                f["PageFlag"] = isFrma ? "c_topfrf.tpl" : "c_topff.tpl";
+                f["PageMode"] = unconditional ? "EditFwdFax_Data" : "EditFax_Data";
+                f["PageFlag"] = unconditional ? "c_topfrf.tpl" : "c_topff.tpl";
                 f["CoreNXAction"] = "./cfilmng.cgi";
                 f["CoreNXPage"] = "c_topfl.tpl";
                 f["Dummy"] = Dummy();
@@ -649,20 +649,20 @@ namespace Syderio
                 Log("저장: " + Path.GetFileName(path) + " (" + tiffs.Count + "쪽)");
             };
 
-            int n2 = 0;
+            int taken = 0;
             if (delete)
             {
                 // 저장한 문서를 함에서 지우고 목록을 다시 읽는다(최대 20번).
-                for (int round = 0; round < 20 && n2 < max; round++)
+                for (int round = 0; round < 20 && taken < max; round++)
                 {
                     var batch = new List<string>();
                     foreach (var d in docs.OrderBy(x => x.When))
                     {
-                        if (n2 >= max) break;
+                        if (taken >= max) break;
                         if (!done.Contains(d.Id)) save(d);
                         // Documents already in done are not saved again but still go into the
                         // delete batch, and they count toward max just like newly saved ones.
-                        batch.Add(d.Id); n2++;
+                        batch.Add(d.Id); taken++;
                     }
                     if (batch.Count == 0) break;
                     var del = DeleteMany(batch);
@@ -693,12 +693,12 @@ namespace Syderio
                         any = true;
                         // Once max is reached the rest of this page is not looked at, and the
                         // outer loop also ends.
-                        if (!(n2 < max)) break;
-                        if (!done.Contains(d.Id)) { save(d); n2++; }
+                        if (!(taken < max)) break;
+                        if (!done.Contains(d.Id)) { save(d); taken++; }
                     }
                     // The loop stops when the page added nothing new, max is reached, or the page
                     // held fewer than 100 entries.
-                    if (!any || n2 >= max || docs.Count < 100) break;
+                    if (!any || taken >= max || docs.Count < 100) break;
                     start += docs.Count;
                     docs = OpenPage(start);
                 }

@@ -20,8 +20,8 @@ namespace Syderio {
         }
         // 장치 응답을 기다려요(30분 한계)
         object Wait(object m, Func<object, bool> until) {
-            var until2 = DateTime.Now.AddMinutes(30);
-            while (DateTime.Now < until2) {
+            var deadline = DateTime.Now.AddMinutes(30);
+            while (DateTime.Now < deadline) {
                 // The condition is tested before sleeping, so a reply that is already final
                 // returns at once.
                 if (until(m)) return m;
@@ -114,16 +114,16 @@ namespace Syderio {
                 // Logout failures are ignored so the administrator attempt still runs.
                 try { w.Post(b + "ulogin.cgi", "func=PSL_ACO_LGO&h_token=", "application/x-www-form-urlencoded; charset=UTF-8", 30000); } catch { }
                 Thread.Sleep(1500);
-                var wa = Drivers.SpaAdminLogin(ip, "신도리코/코니카 복사기 " + ip);
+                var admin = Drivers.SpaAdminLogin(ip, "신도리코/코니카 복사기 " + ip);
                 // If the administrator login returns null, rsp keeps the failed code and the check
                 // below throws.
-                if (wa != null) {
-                    w = wa;
+                if (admin != null) {
+                    w = admin;
                     try {
                         set["h_token"] = Drivers.Str(Req("api/AppReqGetCustomData/" + (exist > 0 ? "_007_000_ABR003" : "_007_000_ABR002"), null), "Token");
                         set["H_AKI"] = "Public";
                         rsp = Wait(Req("api/AppReqSetCustomMessage/_007_000_ABR003", set), x => Drivers.Get(x, "Message") is IDictionary<string, object>);
-                    } finally { Drivers.SpaLogout(wa, ip); }   // 오류가 나도 관리자 접속은 닫음
+                    } finally { Drivers.SpaLogout(admin, ip); }   // 오류가 나도 관리자 접속은 닫음
                 }
             }
             if (!Code(rsp).StartsWith("Ok")) throw new Exception("신도리코 웹데브 주소록 등록 실패: " + Code(rsp));
@@ -169,8 +169,8 @@ namespace Syderio {
         /// the final reply. Returns the first Item Code, or "" when there is none.
         /// </summary>
         string Finish(string r) {              // scan.cgi의 최종 응답 코드까지 기다려요
-            var u = DateTime.Now.AddMinutes(5);
-            while (r.Contains("RedirectUrl>waitmsg") && DateTime.Now < u) {
+            var deadline = DateTime.Now.AddMinutes(5);
+            while (r.Contains("RedirectUrl>waitmsg") && DateTime.Now < deadline) {
                 Thread.Sleep(500);
                 string t = w.Post(b + "waitmsg", "TaskNo=0", "application/x-www-form-urlencoded; charset=UTF-8", 30000);
                 if (t.Contains("name='waitend'")) r = w.Post(b + "scan.cgi", "waitend=true&TaskNo=0", "application/x-www-form-urlencoded; charset=UTF-8", 30000);
@@ -182,7 +182,7 @@ namespace Syderio {
         // 주소록 목록을 [0]No [1]이름 [2]SendMode [3]주소 [4]포트로 돌려줘요
         List<string[]> ListAbbr() {
             var l = new List<string[]>();
-            foreach (Match e in Regex.Matches(w.Get(b + "abbr.xml", 20000), "<Abbr>(.*?)</Abbr>", RegexOptions.Singleline)) { var m = e;
+            foreach (Match m in Regex.Matches(w.Get(b + "abbr.xml", 20000), "<Abbr>(.*?)</Abbr>", RegexOptions.Singleline)) {
                 // Missing tags give "", so every row always has five fields.
                 Func<string, string> g = t => { Match x = Regex.Match(m.Groups[1].Value, "<" + t + ">([^<]*)</" + t + ">"); return x.Success ? x.Groups[1].Value : ""; };
                 l.Add(new[] { g("AbbrNo"), g("Name"), g("SendMode"), g("Address"), g("PortNo") }); }
@@ -191,7 +191,7 @@ namespace Syderio {
         /// <summary>
         /// Takes key/value pairs, so the argument count must be even; a trailing key throws.
         /// </summary>
-        static Dictionary<string, string> D(params string[] kv) { var f = new Dictionary<string, string>(); for (int i = 0; i < kv.Length; i += 2) f[kv[i]] = kv[i + 1]; return f; }
+        static Dictionary<string, string> Fields(params string[] kv) { var f = new Dictionary<string, string>(); for (int i = 0; i < kv.Length; i += 2) f[kv[i]] = kv[i + 1]; return f; }
         public int AddWebdav(string pcIp, DavInfo dav, string name, ICollection<string> ourIps) {
             w = new Web(); w.Get(b + "index.html", 20000);
             foreach (string[] ab in ListAbbr()) {
@@ -202,18 +202,18 @@ namespace Syderio {
                 // Unlike the JSON driver, a stale entry of ours is deleted and a new one created.
                 // A token is re-read before each delete.
                 Match tok = Regex.Match(w.Get(b + "abbr.xml", 20000), "<Token>([^<]*)");
-                var d = D("func", "PSL_C_ABR_DEL", "C_ABR_H_NUM", ab[0], "C_ABR_H_AKI", "Public", "C_ABR_H_FAV", "");
+                var d = Fields("func", "PSL_C_ABR_DEL", "C_ABR_H_NUM", ab[0], "C_ABR_H_AKI", "Public", "C_ABR_H_FAV", "");
                 if (tok.Success) d["h_token"] = tok.Groups[1].Value;
                 Finish(w.Post(b + "scan.cgi", Web.Form(d), "application/x-www-form-urlencoded; charset=UTF-8", 30000));
                 Log.W("예전방식 웹데브 옛 주소 지움: " + ab[0] + " " + ab[3]);
             }
             w.Get(b + "abbr.xml", 20000);
             // The new-entry screen must be opened before abbr_edit.xml returns the WebDav form.
-            w.Post(b + "scan.cgi", Web.Form(D("func", "PSL_C_ABR_NEW", "H_NEW", "new", "S_SMO", "WebDav", "H_AKI", "Public", "H_FAV", "")), "application/x-www-form-urlencoded; charset=UTF-8", 30000);
+            w.Post(b + "scan.cgi", Web.Form(Fields("func", "PSL_C_ABR_NEW", "H_NEW", "new", "S_SMO", "WebDav", "H_AKI", "Public", "H_FAV", "")), "application/x-www-form-urlencoded; charset=UTF-8", 30000);
             string get = w.Get(b + "abbr_edit.xml", 20000);
             if (!get.Contains("PSL_C_A_DAV_PTR") && !get.Contains("WebDav")) throw new Exception("예전방식 복사기 새 등록 화면을 못 열었어요");
             Match tk = Regex.Match(get, "<Token>([^<]*)");
-            var f = D("func", "PSL_C_A_DAV_PTR", "H_NUM", "new", "H_AKI", "Public", "H_FAV", "", "R_NUM_", "Space", "T_NUM", "",
+            var f = Fields("func", "PSL_C_A_DAV_PTR", "H_NUM", "new", "H_AKI", "Public", "H_FAV", "", "R_NUM_", "Space", "T_NUM", "",
                 "T_NAM", name, "C_LANG", "", "T_FURI", "", "S_SER", "Abc", "T_HOS", pcIp, "T_DIR", "/", "T_LOG", "sydnc", "P_PAS", dav.Pw,
                 "S_SSL", "Off", "S_PRX", "Off", "T_POR", dav.Port.ToString(), "R_REF", "Level", "S_LEV", "0");
             if (dav.WellUse) f["C_WEL"] = "on";
@@ -231,7 +231,7 @@ namespace Syderio {
             foreach (string[] ab in ListAbbr()) {
                 if (ab[1] != name || ab[2] != "WebDav" || ab[4] != dav.Port.ToString() || !pcIps.Contains(ab[3])) continue;
                 Match tok = Regex.Match(w.Get(b + "abbr.xml", 20000), "<Token>([^<]*)");
-                var d = D("func", "PSL_C_ABR_DEL", "C_ABR_H_NUM", ab[0], "C_ABR_H_AKI", "Public", "C_ABR_H_FAV", "");
+                var d = Fields("func", "PSL_C_ABR_DEL", "C_ABR_H_NUM", ab[0], "C_ABR_H_AKI", "Public", "C_ABR_H_FAV", "");
                 if (tok.Success) d["h_token"] = tok.Groups[1].Value;
                 Finish(w.Post(b + "scan.cgi", Web.Form(d), "application/x-www-form-urlencoded; charset=UTF-8", 30000));
                 Log.W("예전방식 웹데브 주소록 지움(제거): " + ab[0] + " '" + name + "'");
