@@ -136,11 +136,11 @@ namespace Syderio
             g.SmoothingMode = SmoothingMode.AntiAlias;
             // Halo fills the full bounds, and the bordered field is inset by this amount on every
             // side.
-            int gg = Skin.S(4);
+            int inset = Skin.S(4);
             using (SolidBrush b = new SolidBrush(Halo))
             using (GraphicsPath p = Skin.Round(new Rectangle(0, 0, Width - 1, Height - 1), Skin.S(14)))
                 g.FillPath(b, p);
-            Rectangle r = new Rectangle(gg, gg, Width - 1 - 2 * gg, Height - 1 - 2 * gg);
+            Rectangle r = new Rectangle(inset, inset, Width - 1 - 2 * inset, Height - 1 - 2 * inset);
             using (SolidBrush b = new SolidBrush(Fill))
             using (Pen k = new Pen(Border, Math.Max(1.5f, Skin.K * 1.6f)))
             using (GraphicsPath p = Skin.Round(r, Skin.S(11)))

@@ -569,7 +569,6 @@ namespace Syderio
     public static class TreeSeen
     {
         const string ApiUrl = "https://license.example/api/tree/seen";
-        const string Api = "https://license.example/api/tree/seen";
 
         [System.Runtime.InteropServices.DllImport("iphlpapi.dll", ExactSpelling = true)]
         static extern int SendARP(int destIp, int srcIp, byte[] macAddr, ref int macAddrLen);

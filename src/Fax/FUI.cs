@@ -58,7 +58,7 @@ namespace Syderio.Fax {
         head.Paint+=(s,e)=>{using(var hf=F(16,true))TextRenderer.DrawText(e.Graphics,title,hf,new Rectangle(S(22),0,head.Width-S(30),head.Height),Color.White,TextFormatFlags.VerticalCenter);};
         f.Controls.Add(head);
         f.Controls.Add(new Label{Text=text,Font=F(12,true),ForeColor=Ink,BackColor=Paper,Location=new Point(S(24),S(88)),Size=new Size(S(512),S(190))});
-        var ok=Big("확인");ok.BackColor=Color.FromArgb(228,87,12); // 주황이라 글씨 흰색(=ForeColor) 고정
+        var ok=Big("확인");ok.BackColor=Skin.Orange; // 주황이라 글씨 흰색(=ForeColor) 고정
         ok.DialogResult=DialogResult.OK;ok.Location=new Point(S(24),S(286));ok.Size=new Size(S(512),S(56));
         f.Controls.Add(ok);f.AcceptButton=ok;f.ShowDialog(owner);}}
     /// <summary>확인/취소 창</summary>
@@ -68,7 +68,7 @@ namespace Syderio.Fax {
         head.Paint+=(s,e)=>{using(var hf=F(16,true))TextRenderer.DrawText(e.Graphics,title,hf,new Rectangle(S(22),0,head.Width-S(30),head.Height),Color.White,TextFormatFlags.VerticalCenter);};
         f.Controls.Add(head);
         f.Controls.Add(new Label{Text=text,Font=F(12,true),ForeColor=Ink,BackColor=Paper,Location=new Point(S(24),S(88)),Size=new Size(S(512),S(190))});
-        var ok=Big(yes);ok.BackColor=Color.FromArgb(228,87,12);ok.DialogResult=DialogResult.OK;ok.Location=new Point(S(24),S(286));ok.Size=new Size(S(330),S(56));
+        var ok=Big(yes);ok.BackColor=Skin.Orange;ok.DialogResult=DialogResult.OK;ok.Location=new Point(S(24),S(286));ok.Size=new Size(S(330),S(56));
         var cancel=Small(no);cancel.DialogResult=DialogResult.Cancel;cancel.Location=new Point(S(366),S(286));cancel.Size=new Size(S(170),S(56));
         f.Controls.Add(ok);f.Controls.Add(cancel);f.AcceptButton=ok;f.CancelButton=cancel;
         return f.ShowDialog(owner)==DialogResult.OK;}}
@@ -77,9 +77,9 @@ namespace Syderio.Fax {
       using(var f=new Form{Text="복사기 IP 직접 넣기",FormBorderStyle=FormBorderStyle.FixedDialog,StartPosition=FormStartPosition.CenterParent,MinimizeBox=false,MaximizeBox=false,BackColor=Paper,ClientSize=new Size(S(520),S(230))}){
         f.Controls.Add(new Label{Text="복사기 IP 주소를 넣어 주세요.\n(복사기 화면의 네트워크 설정에 있어요. 예: 192.168.0.200)",Font=F(12,true),ForeColor=Ink,Location=new Point(S(20),S(16)),Size=new Size(S(480),S(60))});
         var tb=new TextBox{Font=F(15,true),Location=new Point(S(20),S(84)),Size=new Size(S(480),S(38)),BackColor=Soft,BorderStyle=BorderStyle.FixedSingle};
-        var ok=Big("추가");ok.BackColor=Color.FromArgb(228,87,12);ok.DialogResult=DialogResult.OK;ok.Location=new Point(S(20),S(146));ok.Size=new Size(S(320),S(60));
-        var cn=Small("취소");cn.DialogResult=DialogResult.Cancel;cn.Location=new Point(S(350),S(146));cn.Size=new Size(S(150),S(60));
-        f.Controls.AddRange(new Control[]{tb,ok,cn});f.AcceptButton=ok;f.CancelButton=cn;
+        var ok=Big("추가");ok.BackColor=Skin.Orange;ok.DialogResult=DialogResult.OK;ok.Location=new Point(S(20),S(146));ok.Size=new Size(S(320),S(60));
+        var cancel=Small("취소");cancel.DialogResult=DialogResult.Cancel;cancel.Location=new Point(S(350),S(146));cancel.Size=new Size(S(150),S(60));
+        f.Controls.AddRange(new Control[]{tb,ok,cancel});f.AcceptButton=ok;f.CancelButton=cancel;
         // Cancel or closing the window gives null. OK can still return an empty string.
         return f.ShowDialog(owner)==DialogResult.OK?tb.Text.Trim():null;}}
     /// <summary>복사기 관리자 로그인 창. pwOnly=true면 아이디칸은 숨기고 비밀번호만 물음.</summary>
@@ -95,9 +95,9 @@ namespace Syderio.Fax {
         f.Controls.Add(new Label{Text="비밀번호",Font=F(10.5f),ForeColor=Sub,Location=new Point(S(20),S(pwOnly?122:136)),AutoSize=true});
         var tbP=new TextBox{Font=F(13),UseSystemPasswordChar=true,Location=new Point(S(110),S(pwOnly?118:132)),Size=new Size(S(390),S(34)),BackColor=Soft,BorderStyle=BorderStyle.FixedSingle};
         var ok=Big("확인");ok.DialogResult=DialogResult.OK;ok.Location=new Point(S(20),S(208));ok.Size=new Size(S(300),S(60));
-        var cn=Small("이 복사기 건너뛰기");cn.DialogResult=DialogResult.Cancel;cn.Location=new Point(S(330),S(208));cn.Size=new Size(S(170),S(60));
+        var cancel=Small("이 복사기 건너뛰기");cancel.DialogResult=DialogResult.Cancel;cancel.Location=new Point(S(330),S(208));cancel.Size=new Size(S(170),S(60));
         // Focus goes to the password box, since the user box may already be filled or hidden.
-        f.Controls.AddRange(new Control[]{tbU,tbP,ok,cn});f.AcceptButton=ok;f.CancelButton=cn;f.Shown+=(s,e)=>tbP.Focus();
+        f.Controls.AddRange(new Control[]{tbU,tbP,ok,cancel});f.AcceptButton=ok;f.CancelButton=cancel;f.Shown+=(s,e)=>tbP.Focus();
         if(f.ShowDialog(owner)!=DialogResult.OK)return false;
         // The user name is trimmed but the password is returned exactly as typed.
         user=tbU.Text.Trim();pw=tbP.Text;return true;}}
